@@ -1,0 +1,9 @@
+namespace BrineLio.Core.Gains;
+
+public sealed record GainRate(double Total, double PerHour)
+{
+    /// <summary>
+    /// Shared empty rate: no gain total and zero per hour.
+    /// </summary>
+    public static GainRate Zero { get; } = new(0d, 0d);
+}

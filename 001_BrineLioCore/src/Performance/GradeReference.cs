@@ -1,0 +1,10 @@
+namespace BrineLio.Core.Performance;
+
+/// <summary>
+/// What a grade is measured against: past runs, or the group.
+/// </summary>
+public enum GradeReference
+{
+    History = 0,
+    Group = 1
+}
