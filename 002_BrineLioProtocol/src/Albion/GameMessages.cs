@@ -3,14 +3,14 @@ using System;
 namespace BrineLio.Protocol.Albion;
 
 /// <summary>Attacker entry inside a DeathRecap.</summary>
-public sealed record DeathRecapAttacker(string Name, string Guild, int? WeaponIndex, double ItemPower, double Damage, int Hits);
+public sealed record DeathRecapAttacker(string Name, string? Guild, int? WeaponIndex, double ItemPower, double Damage, int Hits);
 
 /// <summary>
 /// Silver picked up by one player; LooterId and LooterName identify the same looter, and Silver is
 /// a double so fractional amounts pass through unrounded.
 /// </summary>
-public sealed record LootGrabbed(DateTimeOffset Timestamp, long LooterId, string LooterName, double Silver) : GameMessage(Timestamp);
-public sealed record ItemLooted(DateTimeOffset Timestamp, long LooterId, string LooterName, int ItemIndex, int Quantity) : GameMessage(Timestamp);
+public sealed record LootGrabbed(DateTimeOffset Timestamp, long LooterId, string? LooterName, double Silver) : GameMessage(Timestamp);
+public sealed record ItemLooted(DateTimeOffset Timestamp, long LooterId, string? LooterName, int ItemIndex, int Quantity) : GameMessage(Timestamp);
 /// <summary>
 /// Type is kept as raw text, not an enum.
 /// </summary>

@@ -8,10 +8,10 @@ namespace BrineLio.Protocol.Albion;
 /// <see cref="MailRead"/>.
 /// </summary>
 /// <param name="Id">The mail's id.</param>
-/// <param name="LocationId">The order's city id (empty if absent).</param>
+/// <param name="LocationId">The order's city id (null if absent).</param>
 /// <param name="Type">The order's mail type: <c>"buy"</c> for a fulfilled buy order,
 /// <c>"sell"</c> for a fulfilled sell order.</param>
-public sealed record MarketMail(long Id, string LocationId, string Type);
+public sealed record MarketMail(long Id, string? LocationId, string Type);
 
 /// <summary>
 /// The answer to a market mail list request. Carries the caller's (possibly filtered)

@@ -7,7 +7,7 @@ public sealed record PlayerDied(
     DateTimeOffset Timestamp,
     long VictimId,
     string VictimName,
-    string VictimGuild,
+    string? VictimGuild,
     long? KillerId,
-    string KillerName,
-    string KillerGuild) : GameMessage(Timestamp);
+    string? KillerName,
+    string? KillerGuild) : GameMessage(Timestamp);
