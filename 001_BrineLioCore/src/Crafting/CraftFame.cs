@@ -43,10 +43,10 @@ public static class CraftFame
             : recipe.Resources.Sum(r => r.Count * FameValue(r.UniqueName, depth + 1)) / Math.Max(1, recipe.Amount);
     }
 
-    /// Seuls les équipements sont mesurés ; hors `SpecUse.Bonus`, seulement au tier 3.
+    /// Seuls les équipements sont mesurés ; hors `SpecUse.Study`, seulement au tier 3.
     public static bool IsMeasured(string uniqueName, CraftFamily family, SpecUse use)
         => family == CraftFamily.Equipment
-            && (use == SpecUse.Bonus || CraftScan.TierOf(uniqueName) == 3);
+            && (use == SpecUse.Study || CraftScan.TierOf(uniqueName) == 3);
 
     /// Seuls les équipements s'étudient.
     public static bool CanStudy(CraftFamily family) => family == CraftFamily.Equipment;

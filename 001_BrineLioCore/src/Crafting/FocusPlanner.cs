@@ -23,7 +23,7 @@ public sealed record FocusPlanStep(
     /// <summary>Ventes journalières de référence de l'objet d'une recette (zone d'achat), 0 s'il est récolté à la ferme. Sert à la
     /// limite de marché : le joueur ne revend pas plus vite que les acheteurs n'achètent.</summary>
     public double SalesPerDay => Pick is { } pick
-        ? pick.Result.SoldAt == Segment.City ? pick.CitySales.PerDay : pick.BlackMarketSales.PerDay
+        ? pick.Result.SoldAt == CraftSaleSite.City ? pick.CitySales.PerDay : pick.BlackMarketSales.PerDay
         : 0;
 }
 

@@ -402,6 +402,6 @@ public static class SpecLeveling
         // The name and the use keep the order stable when the bands and costs tie.
         list.AddRange(options.OrderByDescending(o => SalesBand(o.SalesPerDay)).ThenBy(o => o.CostPerFame).ThenBy(o => o.UniqueName, StringComparer.Ordinal).ThenBy(o => o.Use));
         // The list is handed out through a read-only view.
-        return new VectorView<SpecOption>(list);
+        return list.AsReadOnly();
     }
 }

@@ -200,7 +200,7 @@ public sealed class DamageMeter : IPartyView
     }
 
     /// <summary>The local player's damage in the fight going on at this time, and when that fight began. Null without a name or a fight.</summary>
-    (DateTimeOffset FightStart, double Damage)? IPartyView.LocalFightAt(DateTimeOffset time)
+    (DateTimeOffset Start, double Damage)? IPartyView.LocalFightAt(DateTimeOffset time)
     {
         lock (_lock)
         {
@@ -217,7 +217,7 @@ public sealed class DamageMeter : IPartyView
     }
 
     /// <summary>The local player's damage on this target so far, and when the first hit landed.</summary>
-    (DateTimeOffset Since, double Damage)? IPartyView.LocalDamageOn(long targetId)
+    (DateTimeOffset Start, double Damage)? IPartyView.LocalDamageOn(long targetId)
     {
         lock (_lock)
         {

@@ -18,7 +18,7 @@ public interface IPartyView
     int PartySize { get; }
 
     /// <summary>The name shown for <paramref name="objectId"/>.</summary>
-    string NameOf(long objectId);
+    string? NameOf(long objectId);
 
     /// <summary>The local player's weapon; null when not known.</summary>
     string? LocalWeapon => null;
@@ -29,9 +29,9 @@ public interface IPartyView
     /// <summary>Another party member's weapon; null when not known.</summary>
     string? WeaponOf(string name) => null;
 
-    /// <summary>The local player's fight at <paramref name="time"/> and its dps; null when none is known.</summary>
-    (DateTimeOffset At, double Dps)? LocalFightAt(DateTimeOffset time) => null;
+    /// <summary>The start of the local player's fight at <paramref name="time"/> and the damage dealt in it; null when none is known.</summary>
+    (DateTimeOffset Start, double Damage)? LocalFightAt(DateTimeOffset time) => null;
 
     /// <summary>The local player's damage on a target and when it was seen; null when none is known.</summary>
-    (DateTimeOffset At, double Damage)? LocalDamageOn(long targetId) => null;
+    (DateTimeOffset Start, double Damage)? LocalDamageOn(long targetId) => null;
 }

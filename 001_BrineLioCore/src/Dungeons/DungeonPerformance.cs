@@ -21,7 +21,7 @@ public sealed record DungeonPerformance(
     public bool AloneInRole { get; init; }
 
     /// <summary>Graded against too few earlier runs, no grades yet.</summary>
-    public bool IsCalibrating => Reference == GradeReference.GroupAndRecent && ComparedRuns < CalibrationRuns;
+    public bool IsCalibrating => Reference == GradeReference.Personal && ComparedRuns < CalibrationRuns;
 
     /// <summary>Grades the run against the other party members: damage, healing and damage taken per second
     /// and as party share, and deaths.</summary>
@@ -123,7 +123,7 @@ public sealed record DungeonPerformance(
     }
 
     /// <summary>Grades a value against the average and best of the earlier runs: S, A, B or C.</summary>
-    public static PerformanceGrade Rate(double value, double average, double best, bool higher) => higher
+    public static PerformanceGrade Rate(double value, double average, double best, bool higherIsBetter) => higherIsBetter
         ? value > 0 && value >= Math.Max(best * 0.95, average * 1.25) ? PerformanceGrade.S
           : value >= average * 1.10 ? PerformanceGrade.A
           : value >= average * 0.90 ? PerformanceGrade.B

@@ -349,7 +349,7 @@ private RunPresence Presence(string? localName) =>
                     .ThenBy(p => p.Name, StringComparer.Ordinal)]);
 
             // Only the debuffs applied since the run began count toward it.
-            run.Me = presence?.LocalName is { } name
+            return run with { Me = presence?.LocalName is { } name
                 ? new DungeonPersonal(
                     name,
                     presence.Weapon,
@@ -357,9 +357,7 @@ private RunPresence Presence(string? localName) =>
                     DamageMeter.DamageMeter.CombatDuration(LocalSeconds),
                     BiggestHitTaken,
                     Math.Max(0, presence.Debuffs - DebuffsAtStart))
-                : null;
-
-            return run;
+                : null };
         }
     }
 

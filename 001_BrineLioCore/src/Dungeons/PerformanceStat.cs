@@ -11,4 +11,4 @@ public sealed record PerformanceStat(
     double? Average,
     double? Best,
     PerformanceGrade? Grade,
-    bool IsRecord);
+    bool IsNewBest);

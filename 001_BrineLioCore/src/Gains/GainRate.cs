@@ -1,5 +1,8 @@
 namespace BrineLio.Core.Gains;
 
+/// <summary>
+/// PerHour is the total divided by the session hours, with the span floored at one minute.
+/// </summary>
 public sealed record GainRate(double Total, double PerHour)
 {
     /// <summary>

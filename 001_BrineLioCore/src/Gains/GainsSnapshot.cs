@@ -2,14 +2,6 @@ using BrineLio.Core.Dungeons;
 
 namespace BrineLio.Core.Gains;
 
-/// <summary>
-/// PerHour is the total divided by the session hours, with the span floored at one minute.
-/// </summary>
-public readonly record struct GainRate(double Total, double PerHour)
-{
-    public static GainRate Zero => new(0, 0);
-}
-
 /// <summary>Accumulated fame, silver and renown over the current play session. Thread-safe.</summary>
 public sealed record GainsSnapshot(GainRate Fame, GainRate FameCredits, GainRate Silver, TimeSpan Duration)
 {

@@ -1,4 +1,3 @@
-using BrineLio.Core.Catalog;
 using BrineLio.Core.History;
 using BrineLio.Core.Items;
 using BrineLio.Core.Market;

@@ -75,7 +75,7 @@ public sealed class HistoryViews
     private T? View<T>(HistoryPeriod period, Func<IReadOnlyList<HistoryRecord>, T> build) where T : class
     {
         // The live period has no history view, so nothing is built or cached for it.
-        if (period == HistoryPeriod.Live) return null;
+        if (period == HistoryPeriod.Session) return null;
 
         var version = _source.Version;
         // Keying on the local date makes day-relative periods roll over at midnight even when the

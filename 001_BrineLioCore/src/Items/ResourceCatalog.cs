@@ -1,4 +1,3 @@
-using BrineLio.Core.Resources;
 
 namespace BrineLio.Core.Items;
 

@@ -18,7 +18,7 @@ public static partial class WeaponCatalog
         {
             // Indexer assignment means a duplicate name keeps the last index seen instead of
             // throwing.
-            map[weapon.Name] = index;
+            map[weapon.UniqueName] = index;
         }
 
         return map;

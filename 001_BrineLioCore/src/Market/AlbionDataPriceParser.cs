@@ -76,7 +76,7 @@ public static class AlbionDataPriceParser
                 prices[name] = new MarketPrice(
                     cityOffers.Average(p => p.Silver),
                     cityOffers.Max(p => p.Date),
-                    Estimated: true);
+                    IsEstimate: true);
         }
         return prices;
     }

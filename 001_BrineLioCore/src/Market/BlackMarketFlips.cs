@@ -38,7 +38,7 @@ public static class BlackMarketFlips
                              .ThenBy(p => p.Offer.UniqueName, StringComparer.Ordinal)
                              .Take(count));
 
-        return new Probe<BlackMarketFlipPick<T>>(picks);
+        return picks.AsReadOnly();
     }
 
     /// <summary>The scanned prices of each item, keyed by the item's unique name. Items without prices are dropped; when

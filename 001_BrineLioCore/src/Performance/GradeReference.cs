@@ -5,6 +5,6 @@ namespace BrineLio.Core.Performance;
 /// </summary>
 public enum GradeReference
 {
-    History = 0,
+    Personal = 0,
     Group = 1
 }

@@ -163,7 +163,7 @@ public sealed class ProfitTracker
       _outbox.Add(new TradeRecord(
          answer.Timestamp,
          Session,
-         black ? TradeSource.BlackMarket : TradeSource.Marketplace,
+         black ? TradeSource.BlackMarket : TradeSource.Market,
          CityOf(pending.Location),
          pending.IsBuy,
          order.ItemId,
@@ -223,7 +223,7 @@ public sealed class ProfitTracker
       _outbox.Add(new TradeRecord(
          read.Timestamp,
          Session,
-         IsBlackMarket(location) ? TradeSource.BlackMarket : TradeSource.Marketplace,
+         IsBlackMarket(location) ? TradeSource.BlackMarket : TradeSource.Market,
          CityOf(location),
          !sold,
          parts[1],

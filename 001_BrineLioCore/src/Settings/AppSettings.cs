@@ -20,16 +20,16 @@ public sealed record AppSettings
 
     public OverlaySettings Overlay { get; init; } = new();
 
-    public MeterMode MeterMode { get; init; } = MeterMode.AutoConnect;
+    public MeterMode MeterMode { get; init; } = MeterMode.Damage;
 
     /// <summary>
-    /// Language is a plain code string, not validated here; "ko" is the starting value.
+    /// Language is a plain code string, not validated here; null follows the system's language.
     /// </summary>
-    public string Language { get; init; } = "ko";
+    public string? Language { get; init; }
 
-    public string Theme { get; init; } = ThemeSelection.Default;
+    public string Theme { get; init; } = AppTheme.Default.Code;
 
-    public string GradeBadges { get; init; } = GradeBadgeStyle.Default;
+    public string GradeBadges { get; init; } = GradeBadgeStyle.Default.Code;
 
     /// <summary>
     /// Defaults to false, so the navigation starts expanded.
@@ -38,7 +38,7 @@ public sealed record AppSettings
 
     // App version this user last opened. The What's-new dialog compares it against the current
     // version and stays silent when they match, so it only surfaces after an upgrade.
-    public string LastSeenVersion { get; init; } = string.Empty;
+    public string? LastSeenVersion { get; init; }
 
     // The tab the window opens on. The old value was a raw page index and silently became a
     // different tab whenever a tab was added or moved; the named value cannot shift. An unknown
@@ -65,18 +65,18 @@ public sealed record AppSettings
     public SpecTabSettings Spec { get; init; } = new();
 
     /// <summary>
-    /// Kg is the default unit for sales figures.
+    /// Day is the default unit for sales figures.
     /// </summary>
-    public SalesUnit SalesUnit { get; init; } = SalesUnit.Kg;
+    public SalesUnit SalesUnit { get; init; } = SalesUnit.Day;
 
     public StartupSettings Startup { get; init; } = new();
 
     public CombatRoleSettings CombatRoles { get; init; } = new();
 
     /// <summary>
-    /// BranevanImport is the reference used until the user picks another.
+    /// Personal is the reference used until the user picks another.
     /// </summary>
-    public GradeReference GradeReference { get; init; } = GradeReference.BranevanImport;
+    public GradeReference GradeReference { get; init; } = GradeReference.Personal;
 
     public TourSettings Tour { get; init; } = new();
 

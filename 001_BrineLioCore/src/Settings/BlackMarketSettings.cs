@@ -52,7 +52,7 @@ public sealed record BlackMarketSettings
     /// </summary>
     public int SalesPeriodDays { get; init; } = 7;
 
-    public MarketSort Sort { get; init; } = MarketSort.Profitability;
+    public MarketSort Sort { get; init; } = MarketSort.Silver;
 
     /// <summary>
     /// ScanDepth and Sort are not passed to ToFilter; ScanDepth only takes part in equality.

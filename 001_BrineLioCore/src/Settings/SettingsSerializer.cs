@@ -320,7 +320,7 @@ public static class SettingsSerializer
                     && Enum.TryParse(salesUnitElement.GetString(), ignoreCase: true, out SalesUnit salesUnit)
                     && Enum.IsDefined(salesUnit)
                         ? salesUnit
-                        : SalesUnit.PerDay,
+                        : SalesUnit.Day,
                 Donation = ReadDonation(document.RootElement),
                 Tour = ReadTour(document.RootElement),
                 CombatRoles = new CombatRoleSettings { ByWeapon = ReadCombatRoles(document.RootElement) },
@@ -329,7 +329,7 @@ public static class SettingsSerializer
                     && Enum.TryParse(gradeReferenceElement.GetString(), ignoreCase: true, out GradeReference gradeReference)
                     && Enum.IsDefined(gradeReference)
                         ? gradeReference
-                        : GradeReference.Average,
+                        : GradeReference.Personal,
                 Startup = TryGetObject(document.RootElement, "startup", out JsonElement startup)
                     ? new StartupSettings
                     {
@@ -358,7 +358,7 @@ public static class SettingsSerializer
                     && Enum.TryParse(startTabElement.GetString(), ignoreCase: true, out StartTab startTab)
                     && Enum.IsDefined(startTab)
                         ? startTab
-                        : StartTab.Overview,
+                        : StartTab.Market,
                 LastCharacterName = document.RootElement.TryGetProperty("lastCharacterName", out JsonElement charNameElement)
                     && charNameElement.ValueKind == JsonValueKind.String
                         ? charNameElement.GetString() : null,

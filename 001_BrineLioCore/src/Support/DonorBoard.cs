@@ -29,10 +29,10 @@ public sealed record DonorBoard(string Currency, decimal? MonthlyGoal, decimal R
     public bool IsEmpty => Donors.Count == 0 && SilverDonors.Count == 0;
 
     /// <summary>The podium: top three gold, in rank order.</summary>
-    public IReadOnlyList<RankedDonor> Podium { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Take(3)); return new ListView<RankedDonor>(values); } }
+    public IReadOnlyList<RankedDonor> Podium { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Take(3)); return values.AsReadOnly(); } }
 
     /// <summary>Everyone beyond the podium, in rank order.</summary>
-    public IReadOnlyList<RankedDonor> Others { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Skip(3)); return new ListView<RankedDonor>(values); } }
+    public IReadOnlyList<RankedDonor> Others { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Skip(3)); return values.AsReadOnly(); } }
 
     /// <summary>Month progress in [0, 1]; 0 without a positive goal.</summary>
     public double GoalProgress => MonthlyGoal is > 0m
@@ -92,7 +92,7 @@ public sealed record DonorBoard(string Currency, decimal? MonthlyGoal, decimal R
         ranked.AddRange(entries.OrderByDescending(e => e.Amount)
             .ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
             .Select((e, i) => new RankedDonor(i + 1, e.Name, e.Amount)));
-        return new ListView<RankedDonor>(ranked);
+        return ranked.AsReadOnly();
     }
 
     private static string? Text(JsonElement element, string name)

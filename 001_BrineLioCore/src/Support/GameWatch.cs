@@ -3,6 +3,7 @@ namespace BrineLio.Core.Support;
 /// <summary>
 /// The game-window automation actions. They combine as flags.
 /// </summary>
+[Flags]
 public enum GameAction
 {
     None = 0,
