@@ -56,6 +56,53 @@ public sealed class NetworkCapture : IDisposable
     /// <summary>Number of packets written to the recording (including ignored ones).</summary>
     public long RecordedPackets => Interlocked.Read(ref _recordedPackets);
 
+    /// <summary>
+    /// Opens every capture device with the capture filter. A device that fails is listed in Errors
+    /// and the others go on, so one broken adapter does not stop the capture.
+    /// </summary>
+    public CaptureStartResult Start()
+    {
+        Interlocked.Exchange(ref _datagrams, 0);
+        Interlocked.Exchange(ref _handlerErrors, 0);
+
+        CaptureDeviceList devices;
+        try
+        {
+            // A fresh list gives fresh device objects, so devices closed by an earlier Stop are not
+            // reused.
+            devices = CaptureDeviceList.New();
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or TypeInitializationException)
+        {
+            // No pcap library (libpcap / Npcap) installed — nothing can be captured.
+            return new CaptureStartResult([], [ex.Message], LibraryMissing: true);
+        }
+
+        var opened = new List<string>();
+        var errors = new List<string>();
+        foreach (var device in devices)
+        {
+            // Linux's pseudo-device "any" sees the traffic of every interface again, so each
+            // datagram would arrive twice.
+            if (device.Name == "any") continue;
+            try
+            {
+                device.Open(DeviceModes.None, 1000);
+                device.Filter = AlbionNetwork.CaptureFilter;
+                device.OnPacketArrival += OnPacketArrival;
+                device.StartCapture();
+                _devices.Add(device);
+                opened.Add(device.Name);
+            }
+            catch (PcapException ex)
+            {
+                errors.Add($"{device.Name}: {ex.Message}");
+                device.Close();
+            }
+        }
+        return new CaptureStartResult(opened, errors);
+    }
+
     public void Stop()
     {
         foreach (var device in _devices)
