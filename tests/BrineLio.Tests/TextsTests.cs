@@ -19,6 +19,15 @@ public class TextsTests
         ["share.loot.total"] = "value", ["hotkeys.error.noKey"] = "", ["hotkeys.error.noModifier"] = "",
         ["item.short.metalbar"] = "", ["item.short.planks"] = "", ["item.short.cloth"] = "",
         ["item.short.leather"] = "", ["item.short.stoneblock"] = "",
+        // The start's report.
+        ["report.whatsNew"] = "date version", ["report.history"] = "period", ["history.session"] = "",
+        ["history.today"] = "", ["history.week"] = "", ["history.month"] = "",
+        ["history.all"] = "", ["report.bonuses"] = "bonuses until", ["report.capture"] = "datagrams errors",
+        ["report.parser"] = "duplicates malformed messages packets side", ["report.decoder"] = "failures ignored messages", ["report.recording"] = "path",
+        ["report.recordingError"] = "error", ["report.recorded"] = "packets path", ["report.waitingForGame"] = "",
+        ["report.deviceOpened"] = "device", ["report.deviceError"] = "error", ["report.libraryMissing"] = "",
+        ["report.noDevice"] = "", ["report.gathering"] = "perHour quantity value", ["report.kills"] = "deaths killed kills lost",
+        ["report.dungeon"] = "duration fame name",
     };
 
     [Fact]
