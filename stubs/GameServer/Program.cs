@@ -9,7 +9,7 @@ switch (args)
     case ["pcap", var scenario, var output, .. var rest] when rest.Length <= 1:
         var start = rest is [var time]
             ? DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)
-            : Scenario.DefaultStart;
+            : DateTime.UtcNow;
         var datagrams = Scenario.Read(File.ReadLines(scenario));
         Scenario.WritePcap(datagrams, output, start);
         Console.WriteLine($"{datagrams.Count} message(s) written to {output}");
@@ -20,7 +20,7 @@ switch (args)
         return 0;
     default:
         Console.Error.WriteLine("""
-            usage: GameServer pcap <scenario.jsonl> <out.pcap> [start time, UTC, e.g. 2025-01-01T12:00:00Z]
+            usage: GameServer pcap <scenario.jsonl> <out.pcap> [start time, UTC, e.g. 2025-01-01T12:00:00Z; default now]
                    GameServer send <scenario.jsonl> [client port, default 50505]
             """);
         return 2;

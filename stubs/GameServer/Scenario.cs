@@ -24,8 +24,6 @@ public static class Scenario
 {
     public const int ServerPort = 5056;
     public const int DefaultClientPort = 50505;
-    /// <summary>The first timestamp of a .pcap when none is given.</summary>
-    public static readonly DateTime DefaultStart = new(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
     private const byte EventCodeKey = 252;
     private const byte OperationCodeKey = 253;
