@@ -84,9 +84,9 @@ public static class Scenario
                 throw new FormatException($"No \"event\", \"request\" or \"response\" in: {line}");
             }
             writer.Flush();
-            // Sequence numbers count up from 1 over the whole scenario, so no command is ever taken
-            // for a duplicate.
-            datagrams.Add(new ScenarioDatagram(wait, fromServer, Packet(body.ToArray(), datagrams.Count + 1)));
+            // As on the wire, each side numbers its reliable commands from 1 on its own, so a request
+            // and a server message can carry the same sequence number.
+            datagrams.Add(new ScenarioDatagram(wait, fromServer, Packet(body.ToArray(), datagrams.Count(d => d.FromServer == fromServer) + 1)));
         }
         return datagrams;
     }
