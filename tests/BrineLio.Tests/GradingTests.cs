@@ -118,6 +118,10 @@ public class GradingTests
         Assert.Equal(CombatRole.Tank, roles.For("T8_MAIN_SWORD@3"));
         Assert.Equal(CombatRole.Tank, CombatRoles.For("MAIN_SWORD", roles.ByWeapon));
         Assert.Equal(CombatRole.Dps, CombatRoles.For(null, roles.ByWeapon));
+        // A weapon nobody chose plays its catalog role, enchanted or not; a weapon the catalog lacks deals damage.
+        Assert.Equal([CombatRole.Healer, CombatRole.Healer, CombatRole.Tank, CombatRole.Dps, CombatRole.Dps],
+            new[] { "T4_MAIN_HOLYSTAFF", "T4_MAIN_NATURESTAFF@2", "T4_2H_HAMMER", "T4_2H_BOW", "T4_MAIN_AXE" }.Select(roles.For));
+        Assert.Equal((CombatRole.Tank, CombatRole.Dps), (CombatRoles.For("T4_MAIN_MACE", roles.ByWeapon), CombatRoles.Default("T4_MAIN_SWORD@1")));
         Assert.Equal(["TX_FOO", "T4_", CombatRoles.UnknownWeapon], new[] { "TX_FOO", "T4_", "" }.Select(CombatRoles.Key));
     }
 }

@@ -2,9 +2,11 @@ using BrineLio.Core.Dungeons;
 using BrineLio.Core.Gains;
 using BrineLio.Core.History;
 using BrineLio.Core.Kills;
+using BrineLio.Core.Loot;
 using BrineLio.Core.Market;
 using BrineLio.Core.Performance;
 using BrineLio.Core.Profits;
+using BrineLio.Protocol.Albion;
 
 namespace BrineLio.Tests;
 
@@ -20,8 +22,8 @@ public class HistoryTests
             [new("Me", 9000, 100, 100, 50, "T4_MAIN_SWORD"), new("Ally", 900, 0, 10)])
         { Me = new("Me", "T4_MAIN_SWORD", 2, TimeSpan.FromSeconds(60), 400, 3) };
 
-    static KillRecord Kill(DateTimeOffset time, KillCombat? combat = null) =>
-        new(time, Session, new KillEvent(time, KillKind.GroupDeath, new("Vic", "Guild"), new("Kil", null!), "Zone", Combat: combat));
+    static KillRecord Kill(DateTimeOffset time, KillCombat? combat = null, Equipment? gear = null) =>
+        new(time, Session, new KillEvent(time, KillKind.GroupDeath, new("Vic", "Guild", gear), new("Kil", null!), "Zone", Combat: combat));
 
     [Fact]
     public void Each_record_kind_reads_back_as_written()
@@ -36,11 +38,11 @@ public class HistoryTests
             new TradeRecord(t, Session, TradeSource.BlackMarket, "Caerleon", false, "T5_BAG", 2, 4, 1000, 40, 25, 77),
             new TradeRecord(t, Session, TradeSource.Market, "Lymhurst", true, "T5_BAG", 1, 1, 10, 0, 0),
             new ChestRecord(t, Session, ContentKind.Avalon, ChestRarity.Legendary),
-            Kill(t, new KillCombat(1234, 5.5)),
+            Kill(t, new KillCombat(1234, 5.5), Equipment.FromSlots([2008, 2101, 2201, 2202, 2203, 2301, 0, 2401, 2511, 2502])),
         ];
         Assert.All(plain, record => Assert.Equal(record, RoundTrip(record)));
 
-        var recap = Kill(t) with { Event = Kill(t).Event with { Recap = [new("A", "G", null, 1200, 800.5, 3)] } };
+        var recap = Kill(t) with { Event = Kill(t).Event with { Recap = [new("A", "G", null, 1200, 800.5, 3), new("B", null, 2007, 900, 10, 1)] } };
         Assert.Equal(recap.Event.Recap!, ((KillRecord)RoundTrip(recap)).Event.Recap!);
         Assert.Null(((KillRecord)RoundTrip(Kill(t))).Event.Combat);
 
@@ -117,6 +119,11 @@ public class HistoryTests
             Kill(Now.AddHours(-1)), Kill(Now.AddHours(-1), new KillCombat(50, 2)),
             new GainMinuteRecord(Now.AddHours(-1), Session, ContentKind.OpenWorld, 100, 0, 0, 0, 10, 0),
             new GainMinuteRecord(Now.AddDays(-3), Session, ContentKind.OpenWorld, 900, 0, 0, 0, 0, 0),
+            // Items the catalog lacks are left out; their time still counts.
+            new HarvestRecord(Now.AddHours(-2), Session, "T4_ORE", 3, "Zone"), new HarvestRecord(Now.AddHours(-1), Session, "T4_FISH_FRESHWATER_ALL_COMMON", 2, "Zone"),
+            new HarvestRecord(Now, Session, "T4_NOPE", 9, "Zone"), new HarvestRecord(Now.AddDays(-3), Session, "T4_ORE", 9, "Zone"),
+            new LootRecord(Now.AddHours(-1), Session, "Ally", "T4_BAG", 2, 150, null), new LootRecord(Now, Session, "Me", "T4_ORE", 1, 0, 1),
+            new LootRecord(Now, Session, "Me", "T4_NOPE", 9, 10, null), new LootRecord(Now.AddDays(-3), Session, "Me", "T4_BAG", 9, 10, null),
         ]);
         var views = new HistoryViews(source, new Clock());
 
@@ -130,6 +137,11 @@ public class HistoryTests
         Assert.Equal(new KillCombat(50, 2), kill.Combat);
         var gains = views.Gains(HistoryPeriod.Today).GetSnapshot();
         Assert.Equal((100, 10, TimeSpan.FromMinutes(1)), (gains.Fame.Total, gains.Silver.Total, gains.Duration));
+        var gathering = views.Gathering(HistoryPeriod.Today).GetSnapshot(PriceBook.Empty);
+        Assert.Equal((5, 2, TimeSpan.FromHours(2)), (gathering.TotalQuantity, gathering.DistinctResources, gathering.Duration));
+        var loot = views.Loot(HistoryPeriod.Today).GetSnapshot(PriceBook.Empty);
+        Assert.Equal([new LootPlayerTotal("Ally", 2, 300), new LootPlayerTotal("Me", 1, 0)], loot.Players);
+        Assert.Equal(TimeSpan.FromHours(1), loot.PlayTime);
 
         source.List.Add(new DungeonRecord(Now.AddHours(-3), Session, Run(Now.AddHours(-3))));
         Assert.Same(week, views.Dungeons(HistoryPeriod.Week));

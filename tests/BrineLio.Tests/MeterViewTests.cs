@@ -1,4 +1,5 @@
 using BrineLio.Core.DamageMeter;
+using BrineLio.Core.Items;
 using BrineLio.Protocol.Albion;
 
 namespace BrineLio.Tests;
@@ -11,7 +12,10 @@ public class MeterViewTests
     static HealthChanged Hit(int second, long target, long? causer, double change, int? spell = null) =>
         new(T0.AddSeconds(second), target, causer, 1000, change, spell);
 
+    static SpellEffectsUpdated Effects(int second, long target, params ActiveSpellEffect[] effects) => new(T0.AddSeconds(second), target, effects);
+
     // Fight 1 (seconds 0..7): Me hits the mob, Ally heals Me, the mob and a stranger hit Me.
+    // Me stuns the mob (1..7, it dies); the stranger chills Me (2..6); Ally curses Me, and the curse spreads from Me to the mob (3..7).
     // Fight 2 (second 30): Ally alone.
     static DamageMeter Meter()
     {
@@ -22,9 +26,11 @@ public class MeterViewTests
             new PartyJoined(T0, [new(Guid.NewGuid(), "Me"), new(Guid.NewGuid(), "Ally")]),
             new CharacterAppeared(T0, Ally, "Ally"),
             new CharacterAppeared(T0, Stranger, "Stranger"),
-            Hit(0, Mob, Me, -300, 7), Hit(2, Mob, Me, -500, 7), Hit(3, Mob, Me, -200),
-            Hit(4, Me, Ally, 150, 9), Hit(5, Me, Mob, -400), Hit(6, Me, Stranger, -100), Hit(6, Mob, Stranger, -700),
-            Hit(7, Mob, Me, -400),
+            Hit(0, Mob, Me, -300, 7), Effects(1, Mob, new(2, 1, Me), new(1, 1, Me)),
+            Hit(2, Mob, Me, -500, 7), Effects(2, Me, new(5, 2, Ally), new(4, 2, Stranger)),
+            Hit(3, Mob, Me, -200), Effects(3, Mob, new(2, 1, Me), new(6, 3, Me), new(6, 4, Me)),
+            Hit(4, Me, Ally, 150, 9), Hit(5, Me, Mob, -400), Hit(6, Me, Stranger, -100), Hit(6, Mob, Stranger, -700), Effects(6, Me),
+            Hit(7, Mob, Me, -400) with { NewHealth = 0 },
             Hit(30, Mob, Ally, -1000),
         ];
         foreach (var message in messages) meter.Apply(message);
@@ -47,7 +53,7 @@ public class MeterViewTests
     }
 
     [Fact]
-    public void Details_tell_biggest_hit_bursts_spells_and_sources()
+    public void Details_tell_biggest_hit_bursts_spells_sources_and_effects()
     {
         var meter = Meter();
         var me = meter.GetDetails("Me")!;
@@ -55,6 +61,10 @@ public class MeterViewTests
         Assert.Equal((500, 1000, 1400), (me.BiggestHit, me.Burst5, me.Burst10));
         Assert.Equal([new SpellBreakdown(7, 800, 0, 2), new SpellBreakdown(null, 600, 0, 2)], me.Spells);
         Assert.Equal([new SourceAmount(null!, 400), new SourceAmount("Stranger", 100)], me.TakenFrom);
+        // A spell without an effect is no effect; the spread curse cast under Me's id is Ally's.
+        Assert.Equal([new EffectBreakdown(2, SpellEffect.CrowdControl, 1, TimeSpan.FromSeconds(6))], me.Applied);
+        Assert.Equal([new EffectBreakdown(4, SpellEffect.Debuff, 1, TimeSpan.FromSeconds(4))], me.Suffered);
+        Assert.Equal([new EffectBreakdown(6, SpellEffect.Debuff, 2, TimeSpan.FromSeconds(8))], meter.GetDetails("Ally")!.Applied);
 
         Assert.Equal(1000, meter.GetDetails("Ally", [2])!.BiggestHit);
         Assert.Equal([new SpellBreakdown(9, 0, 150, 1)], meter.GetDetails("Ally", [1])!.Spells);
@@ -70,8 +80,9 @@ public class MeterViewTests
         Assert.Equal(["Me", "Ally"], Ranked(MeterMode.Damage));
         Assert.Equal(["Ally", "Me"], Ranked(MeterMode.Healing));
         Assert.Equal(["Me"], Ranked(MeterMode.Tanking));
-        Assert.Equal(["Me"], Ranked(MeterMode.Pierce));
-        Assert.Equal((2400, 150, 500), (snapshot.Total(MeterMode.Damage), snapshot.Total(MeterMode.Healing), snapshot.Total(MeterMode.Tanking)));
+        Assert.Equal(["Ally", "Me"], Ranked(MeterMode.Pierce));
+        Assert.Equal((2400, 150, 500, 3),
+            (snapshot.Total(MeterMode.Damage), snapshot.Total(MeterMode.Healing), snapshot.Total(MeterMode.Tanking), snapshot.Total(MeterMode.Pierce)));
     }
 
     [Fact]
