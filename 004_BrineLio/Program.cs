@@ -48,13 +48,14 @@ public static class Program
         if (PatchNotes.ShowAfterUpdate(firstLaunch, lastSeen, version))
             foreach (var notes in PatchNotes.For(language.Code).Where(n => lastSeen is null || n.Version > lastSeen))
             {
-                Console.WriteLine(texts.Format("report.whatsNew", ("version", notes.Version), ("date", notes.Date)));
+                Console.WriteLine(texts.Format("report.whatsNew", ("version", notes.Version), ("date", notes.Date.ToString("d", language.Culture))));
                 foreach (var line in notes.Notes) Console.WriteLine("  - " + line);
             }
 
         if (Option("--history") is { } periodName)
         {
-            if (!Enum.TryParse(periodName, ignoreCase: true, out HistoryPeriod period) || period == HistoryPeriod.Session)
+            if (!Enum.GetNames<HistoryPeriod>().Contains(periodName, StringComparer.OrdinalIgnoreCase)
+                || !Enum.TryParse(periodName, ignoreCase: true, out HistoryPeriod period) || period == HistoryPeriod.Session)
             {
                 Console.Error.WriteLine("--history today|week|month|all");
                 return 2;
@@ -130,9 +131,9 @@ public static class Program
                     gathering.GetSnapshot(prices), kills.GetSnapshot(prices), dungeons.GetSnapshot(), texts.Get("history.session"));
                 if (festivities.Current(lastTime) is { } bonuses)
                     Console.WriteLine(texts.Format("report.bonuses", ("bonuses", string.Join(", ", bonuses.Bonuses.Select(b =>
-                        $"{GameTerms.CraftCategory(b.Category, language)} +{b.Bonus.ToString("P0", texts.Numbers)}"))), ("until", bonuses.Until.ToLocalTime())));
+                        $"{GameTerms.CraftCategory(b.Category, language)} +{b.Bonus.ToString("P0", texts.Numbers)}"))), ("until", bonuses.Until.ToLocalTime().DateTime.ToString(language.Culture))));
                 Console.WriteLine(texts.Format("report.capture", ("datagrams", capture?.Datagrams ?? replayed), ("errors", capture?.HandlerErrors ?? 0)));
-                foreach (var (side, parser) in new[] { ("server", fromServer), ("client", fromClient) })
+                foreach (var (side, parser) in new[] { (texts.Get("report.side.server"), fromServer), (texts.Get("report.side.client"), fromClient) })
                     Console.WriteLine(texts.Format("report.parser", ("side", side), ("packets", parser.Statistics.Packets), ("messages", parser.Statistics.Messages),
                         ("duplicates", parser.Statistics.DuplicateCommands), ("malformed", parser.Statistics.MalformedPackets + parser.Statistics.MalformedMessages)));
                 var counts = decoder.Statistics.Counts;
@@ -235,6 +236,6 @@ public static class Program
         Console.WriteLine(texts.Format("report.kills", ("kills", kills.Kills), ("deaths", kills.Deaths),
             ("killed", Math.Round(kills.KilledValue)), ("lost", Math.Round(kills.LostValue))));
         foreach (var run in dungeons.Runs)
-            Console.WriteLine(texts.Format("report.dungeon", ("name", run.Name), ("duration", run.Duration.ToString(@"h\:mm\:ss")), ("fame", Math.Round(run.Fame))));
+            Console.WriteLine(texts.Format("report.dungeon", ("name", run.Name ?? run.Kind.ToString()), ("duration", run.Duration.ToString(@"h\:mm\:ss")), ("fame", Math.Round(run.Fame))));
     }
 }

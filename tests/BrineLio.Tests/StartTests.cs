@@ -66,6 +66,8 @@ public sealed class StartTests : IDisposable
         Assert.Contains("Aldric: 4 items, 1,200 silver", history);
         Assert.Contains("Profit today: -3.9k (earned 150, spent 4k, taxes and fees 10)", history);
         Assert.Contains("Kills: 2 kills, 2 deaths", history);
+        // Only the four names are periods: a number is no period.
+        Assert.Equal(2, Program.Main(["--history", "7", "--data", Data]));
 
         var settings = File.ReadAllText(Path.Combine(Data, "settings.json"));
         Assert.Contains("\"lastCharacterName\": \"Brinewalker\"", settings);

@@ -23,7 +23,7 @@ public class TextsTests
         ["report.whatsNew"] = "date version", ["report.history"] = "period", ["history.session"] = "",
         ["history.today"] = "", ["history.week"] = "", ["history.month"] = "",
         ["history.all"] = "", ["report.bonuses"] = "bonuses until", ["report.capture"] = "datagrams errors",
-        ["report.parser"] = "duplicates malformed messages packets side", ["report.decoder"] = "failures ignored messages", ["report.recording"] = "path",
+        ["report.parser"] = "duplicates malformed messages packets side", ["report.side.server"] = "", ["report.side.client"] = "", ["report.decoder"] = "failures ignored messages", ["report.recording"] = "path",
         ["report.recordingError"] = "error", ["report.recorded"] = "packets path", ["report.waitingForGame"] = "",
         ["report.deviceOpened"] = "device", ["report.deviceError"] = "error", ["report.libraryMissing"] = "",
         ["report.noDevice"] = "", ["report.gathering"] = "perHour quantity value", ["report.kills"] = "deaths killed kills lost",
@@ -35,6 +35,14 @@ public class TextsTests
     {
         var loot = new LootSnapshot([new("Aldric", 2, 2258.4)], [], []);
         Assert.Equal("Aufteilung: 2.258 insgesamt, 1.129 pro Spieler", loot.ToPayoutText(2, TextCatalog.For(AppLanguage.German)));
+    }
+
+    [Fact]
+    public void The_loot_text_takes_the_one_item_form_for_exactly_one_item()
+    {
+        var loot = new LootSnapshot([new("Isolde", 0, 0), new("Aldric", 1, 20), new("Brin", 3, 10)], [], []);
+        Assert.Equal("Party loot:\nIsolde: 0 items, 0 silver\nAldric: 1 item, 20 silver\nBrin: 3 items, 10 silver\nTotal: 30 silver",
+            loot.ToShareText(TextCatalog.For(AppLanguage.English)));
     }
 
     [Fact]

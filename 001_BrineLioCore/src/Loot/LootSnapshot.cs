@@ -46,7 +46,7 @@ public sealed record LootSnapshot(
             // The single form applies only to exactly one item. A player with zero items gets the
             // plural text.
             text.Append('\n').Append(texts.Format(
-                player.Items > 1 ? "share.loot.player" : "share.loot.player.one",
+                player.Items != 1 ? "share.loot.player" : "share.loot.player.one",
                 ("name", player.Name),
                 ("count", player.Items),
                 ("value", Math.Round(player.ItemsValue))));
