@@ -34,6 +34,16 @@ public class EmbeddedTablesTests
     }
 
     [Fact]
+    public void An_item_past_the_depth_cap_is_unknown_only_from_that_far_up()
+    {
+        // L0 is made of L1, and so on down to L8, which is worth 5.
+        var chain = RecipeCatalog.Parse(string.Join('\n', Enumerable.Range(0, 8).Select(i => $"L{i}\t\t\t1\t\tL{i + 1}:1").Append("L8\t5")));
+        Assert.Null(chain.ItemValue("L0"));
+        Assert.Equal(5, chain.ItemValue("L1"));
+        Assert.Equal(5, chain.ItemValue("L8"));
+    }
+
+    [Fact]
     public void Item_names_fall_back_to_english_then_to_the_unique_name()
     {
         var sword = ItemCatalog.Find(2001)!;

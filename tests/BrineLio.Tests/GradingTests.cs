@@ -79,7 +79,8 @@ public class GradingTests
         var deaths = Stat(graded.Stats, PerformanceMetric.Deaths);
         Assert.Equal((0, 1, PerformanceGrade.S, true), (deaths.Value, deaths.Best!.Value, deaths.Grade!.Value, deaths.IsNewBest));
         Assert.Equal(PerformanceGrade.B, Stat(graded.Stats, PerformanceMetric.FamePerHour).Grade);
-        Assert.DoesNotContain(graded.Stats, s => s.Metric == PerformanceMetric.Duration);
+        var duration = Stat(graded.Stats, PerformanceMetric.Duration);
+        Assert.Equal((600.0, 600.0, (PerformanceGrade?)null), (duration.Value, duration.Average!.Value, duration.Grade));
 
         // Four runs calibrate; solo runs carry no party shares; current or short runs are not graded.
         Assert.All(DungeonPerformance.Evaluate(run, history.Skip(1))!.Stats, s => Assert.Null(s.Grade));

@@ -1,6 +1,8 @@
 using BrineLio.Core.Dungeons;
 using BrineLio.Core.Gains;
+using BrineLio.Core.Gathering;
 using BrineLio.Core.History;
+using BrineLio.Core.Items;
 using BrineLio.Core.Kills;
 using BrineLio.Core.Loot;
 using BrineLio.Core.Market;
@@ -70,9 +72,15 @@ public class HistoryTests
         [
             "", "not json", "[1]", harvest[..^1], harvest.Replace("\"q\":3", "\"q\":0"), harvest.Replace("harvest", "bogus"),
             harvest.Replace(Session.ToString(), "x"), harvest.Replace("\"t\":", "\"u\":"), trade.Replace("\"p\":10", "\"p\":0"),
-            chest.Replace("rare", "epic"), chest.Replace("avalon", "99"),
+            chest.Replace("rare", "epic"), chest.Replace("avalon", "99"), harvest.Replace($"{Now.ToUnixTimeMilliseconds()}", "\"x\""),
+            harvest.Replace($"\"{Session}\"", "1"), HistoryJournal.Write(new DungeonRecord(Now, Session, Run(Now))).Replace("\"ch\":[", "\"ch\":[\"x\","),
         ];
         Assert.All(broken, line => Assert.Null(HistoryJournal.Read(line)));
+        // An optional number of another kind reads as missing.
+        var loot = HistoryJournal.Write(new LootRecord(Now, Session, "Me", "T4_BAG", 2, 150.5, 3)).Replace("\"ql\":3", "\"ql\":\"3\"");
+        Assert.Null(((LootRecord)HistoryJournal.Read(loot)!).Quality);
+        var mail = HistoryJournal.Write(new TradeRecord(Now, Session, TradeSource.Market, "Lymhurst", true, "T5_BAG", 1, 1, 10, 0, 0, 77)).Replace("\"m\":77", "\"m\":null");
+        Assert.Null(((TradeRecord)HistoryJournal.Read(mail)!).MailId);
     }
 
     [Fact]
@@ -95,6 +103,30 @@ public class HistoryTests
         HistoryRecord[] timed = [new ChestRecord(Now, Session, 0, 0), new ChestRecord(Now.AddMinutes(10), Session, 0, 0), new ChestRecord(Now, other, 0, 0)];
         Assert.Equal(TimeSpan.FromMinutes(11), HistoryPeriods.Duration(timed));
         Assert.Equal(TimeSpan.FromMinutes(14), HistoryPeriods.Duration(timed, _ => TimeSpan.FromMinutes(2)));
+    }
+
+    [Fact]
+    public void A_restored_meter_adds_live_play_to_its_stored_span_until_a_reset()
+    {
+        var gains = GainsMeter.FromHistory([new GainMinuteRecord(Now.AddDays(-1), Session, ContentKind.OpenWorld, 100, 0, 0, 0, 0, 0)], []);
+        var gathering = GatheringTracker.FromHistory([new HarvestRecord(Now.AddDays(-1), Session, "T4_ORE", 1, "Zone")]);
+        foreach (var minutes in new[] { 0, 10 })
+        {
+            gains.Apply(new FameGained(Now.AddMinutes(minutes), 100));
+            gathering.Apply(new ResourceGathered(Now.AddMinutes(minutes), 1000, 1));
+        }
+        Assert.Equal((300, TimeSpan.FromMinutes(11)), (gains.GetSnapshot().Fame.Total, gains.GetSnapshot().Duration));
+        Assert.Equal((3, TimeSpan.FromMinutes(11)), (gathering.GetSnapshot(PriceBook.Empty).TotalQuantity, gathering.GetSnapshot(PriceBook.Empty).Duration));
+
+        gains.Reset();
+        gathering.Reset();
+        foreach (var minutes in new[] { 20, 25 })
+        {
+            gains.Apply(new FameGained(Now.AddMinutes(minutes), 100));
+            gathering.Apply(new ResourceGathered(Now.AddMinutes(minutes), 1000, 1));
+        }
+        Assert.Equal(TimeSpan.FromMinutes(5), gains.GetSnapshot().Duration);
+        Assert.Equal(TimeSpan.FromMinutes(5), gathering.GetSnapshot(PriceBook.Empty).Duration);
     }
 
     sealed class Source : IHistorySource
@@ -135,6 +167,9 @@ public class HistoryTests
 
         var kill = Assert.Single(views.Kills(HistoryPeriod.Today).GetSnapshot(PriceBook.Empty).Events);
         Assert.Equal(new KillCombat(50, 2), kill.Combat);
+        var geared = KillTracker.FromHistory([Kill(Now, gear: Equipment.FromSlots([2001, 2101]))]);
+        Assert.Equal([ItemCatalog.Find(2101)!.UniqueName],
+            geared.GetSnapshot(new PriceBook(new Dictionary<string, MarketPrice> { ["T4_MAIN_SWORD"] = new(500, Now) })).ItemsToPrice);
         var gains = views.Gains(HistoryPeriod.Today).GetSnapshot();
         Assert.Equal((100, 10, TimeSpan.FromMinutes(1)), (gains.Fame.Total, gains.Silver.Total, gains.Duration));
         var gathering = views.Gathering(HistoryPeriod.Today).GetSnapshot(PriceBook.Empty);

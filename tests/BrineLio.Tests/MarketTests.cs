@@ -46,11 +46,13 @@ public class MarketTests
         var history = AlbionDataMarketParser.ParseHistory("""
             [{"item_id":"T4_BAG","location":"Martlock","quality":2,"data":[
               {"timestamp":"2025-06-09T00:00:00","avg_price":1100,"item_count":5},{"timestamp":"2025-06-08T00:00:00","avg_price":0,"item_count":9},
-              {"timestamp":"2025-06-06T00:00:00","avg_price":950},{"timestamp":"2025-06-07T00:00:00","avg_price":1000,"item_count":2}]},
-             {"item_id":"T4_BAG","location":"Black Market","quality":2,"data":[]},{"item_id":"T4_BAG","location":"Lymhurst","quality":2}]
+              {"timestamp":"2025-06-06T00:00:00","avg_price":950},{"timestamp":"2025-06-07T00:00:00","avg_price":1000,"item_count":2},
+              {"timestamp":"2025-06-05T00:00:00","avg_price":900,"item_count":null}]},
+             {"item_id":"T4_BAG","location":"Black Market","quality":2,"data":[]},{"item_id":"T4_BAG","location":"Lymhurst","quality":2},
+             {"item_id":"T4_BAG","location":"Thetford","quality":"2","data":[{"timestamp":"2025-06-09T00:00:00","avg_price":1}]}]
             """);
         var days = Assert.Single(history).Days;
-        Assert.Equal([(6, 950d, 0), (7, 1000d, 2), (9, 1100d, 5)], days.Select(d => (d.Date.Day, d.AveragePrice, d.Count)));
+        Assert.Equal([(5, 900d, 0), (6, 950d, 0), (7, 1000d, 2), (9, 1100d, 5)], days.Select(d => (d.Date.Day, d.AveragePrice, d.Count)));
     }
 
     [Fact]

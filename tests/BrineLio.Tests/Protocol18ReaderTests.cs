@@ -32,6 +32,7 @@ public class Protocol18ReaderTests
     [InlineData(Protocol18TypeCode.Double, new byte[] { 0, 0, 0 })]
     [InlineData(Protocol18TypeCode.CompressedInt, new byte[] { 0x80 })]
     [InlineData(Protocol18TypeCode.Array | Protocol18TypeCode.Short, new byte[] { 2, 1, 0, 1 })]
+    [InlineData(Protocol18TypeCode.Array | Protocol18TypeCode.IntZero, new byte[] { 3, 0 })] // more elements than bytes
     [InlineData(Protocol18TypeCode.CompressedInt, new byte[] { 0x80, 0x80, 0x80, 0x80, 0x80, 0 })] // too long
     public void RejectsTruncatedOrOverlongValues(Protocol18TypeCode type, byte[] bytes)
         => Assert.Throws<PhotonFormatException>(() => new Protocol18Reader(bytes).ReadValue((byte)type));

@@ -5,8 +5,8 @@ namespace BrineLio.Core.Dungeons;
 /// <param name="IsSolo">Run was made alone (party size of one), compared against solo runs only.</param>
 /// <param name="ComparedRuns">How many earlier runs the grading was based on — the grading is skipped while
 /// this stays under <see cref="CalibrationRuns"/>.</param>
-/// <param name="Stats">Every graded metric of the run with the average and best value of the comparable
-/// runs, which grade applies and whether this run beat that best.</param>
+/// <param name="Stats">Every metric of the run with the average and best value of the comparable
+/// runs, which grade applies (none for a metric that is not graded) and whether this run beat that best.</param>
 public sealed record DungeonPerformance(
     string Weapon,
     bool IsSolo,
@@ -94,7 +94,7 @@ public sealed record DungeonPerformance(
         var calibrating = recentPartyRuns < CalibrationRuns;
 
         var stats = new List<PerformanceStat>();
-        foreach (var (metric, group, higher, graded, partyOnly) in Metrics.Where(m => m.Graded))
+        foreach (var (metric, group, higher, graded, partyOnly) in Metrics)
             // Party shares are left out of solo runs.
             if (!(partyOnly & solo))
             {

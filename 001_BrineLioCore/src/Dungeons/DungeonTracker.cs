@@ -217,8 +217,8 @@ public sealed class DungeonTracker(IPartyView party)
         // A restored tracker has no party to read.
         var tracker = new DungeonTracker(NoParty.Instance);
         // Records are sorted by start so the oldest run sits first, matching the order EnterZone
-        // appends and trims.
-        tracker._finished.AddRange(records.OrderBy(r => r.Run.Start).Select(r => r.Run));
+        // appends and trims; like there, only the newest RunLimit runs are kept.
+        tracker._finished.AddRange(records.OrderBy(r => r.Run.Start).Select(r => r.Run).TakeLast(RunLimit));
         return tracker;
     }
 

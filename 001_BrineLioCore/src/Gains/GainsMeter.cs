@@ -106,6 +106,7 @@ public sealed class GainsMeter
         using var _ = _lock.EnterScope();
         _fame = _fameCredits = _might = _favor = _silver = 0;
         _firstGain = null;
+        _historyDuration = null;
         _breakdown.Reset();
         // Every pending minute is queued under the old session id before the new id is issued, so
         // no minute mixes two sessions.
@@ -154,7 +155,8 @@ public sealed class GainsMeter
             // time seen.
             meter._latest = minutes.Max(minute => minute.Time) + TimeSpan.FromMinutes(1);
             // A restored meter keeps this duration for its rates instead of first-to-latest time,
-            // so gaps between earlier sessions do not dilute the per-hour values.
+            // so gaps between earlier sessions do not dilute the per-hour values. Live gains add
+            // their own span to it (see Started).
             meter._historyDuration = HistoryPeriods.Duration(minutes, _ => TimeSpan.FromMinutes(1));
         }
         return meter;
@@ -339,9 +341,16 @@ public sealed class GainsMeter
 
     private void Started(DateTimeOffset timestamp)
     {
+        // A restored meter goes on from its stored duration: the start is moved back by it, so
+        // the live span adds to it and the gap since the stored minutes does not.
+        if (_historyDuration is { } stored)
+        {
+            _firstGain = timestamp - stored;
+            _historyDuration = null;
+        }
         // An earlier timestamp replaces the start, because Identify can add silver picked up
         // before the current first gain.
-        if (_firstGain is not DateTimeOffset first || timestamp < first)
+        else if (_firstGain is not DateTimeOffset first || timestamp < first)
         {
             _firstGain = timestamp;
         }

@@ -137,8 +137,9 @@ public sealed class GatheringTracker
     {
         using var scope = _lock.EnterScope();
         // The outbox is kept, so records not yet taken still reach storage after a reset. Zone,
-        // player id and the latest time also carry over.
+        // player id and the latest time also carry over; a reloaded history's duration does not.
         _harvests.Clear();
+        _historyDuration = null;
         // A fresh session id keeps later zone time from being measured against harvests from
         // before the reset.
         _session = Guid.NewGuid();
@@ -201,12 +202,14 @@ public sealed class GatheringTracker
     {
         List<Harvest> harvests;
         DateTimeOffset latest;
+        Guid session;
         using (var scope = _lock.EnterScope())
         {
             // Copied under the lock and priced outside it, so a slow price lookup never holds up
             // Apply.
             harvests = _harvests.ToList();
             latest = _latest;
+            session = _session;
         }
 
         if (harvests.Count == 0)
@@ -215,10 +218,11 @@ public sealed class GatheringTracker
         }
 
         var first = harvests.Min(h => h.Time);
-        // A reloaded history supplies its own duration; otherwise the span
-        // runs from the first harvest to the latest message.
-        TimeSpan elapsed = _historyDuration
-            ?? (latest > first ? latest - first : TimeSpan.Zero);
+        // A reloaded history supplies its own duration; the live span runs from
+        // this session's first harvest to the latest message and adds to it.
+        var liveFirst = harvests.Where(h => h.Session == session).Select(h => h.Time).DefaultIfEmpty(latest).Min();
+        TimeSpan elapsed = (_historyDuration ?? TimeSpan.Zero)
+            + (latest > liveFirst ? latest - liveFirst : TimeSpan.Zero);
         // Clamped to MinimumDuration, so a single harvest or an elapsed of zero still gives a
         // finite hourly rate.
         double hours = TimeSpan.FromTicks(Math.Max(elapsed.Ticks, MinimumDuration.Ticks)).TotalHours;

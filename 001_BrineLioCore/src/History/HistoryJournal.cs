@@ -132,7 +132,7 @@ public static class HistoryJournal
                     => new HarvestRecord(time, session, res, Int(e, "q"), Text(e, "z") ?? string.Empty),
                 "loot" when Text(e, "p") is { Length: > 0 } p && Text(e, "i") is { Length: > 0 } item && Int(e, "q") > 0
                     => new LootRecord(time, session, p, item, Int(e, "q"), Number(e, "v"),
-                        e.TryGetProperty("ql", out JsonElement ql) && ql.TryGetInt32(out int qv) ? qv : null),
+                        e.TryGetProperty("ql", out JsonElement ql) && ql.ValueKind == JsonValueKind.Number && ql.TryGetInt32(out int qv) ? qv : null),
                 "kill" when ReadKill(e, time) is { } k => new KillRecord(time, session, k),
                 "dungeon" when ReadRun(e, time) is { } run => new DungeonRecord(time, session, run),
                 "fight" when ReadFight(e, time) is { } f => new FightRecord(time, session, f with
@@ -148,11 +148,11 @@ public static class HistoryJournal
                     => new TradeRecord(time, session, src, Text(e, "ci") ?? string.Empty,
                         e.TryGetProperty("buy", out JsonElement b) && b.ValueKind == JsonValueKind.True,
                         i, Int(e, "ql"), Int(e, "q"), Number(e, "p"), Number(e, "tx"), Number(e, "fe"),
-                        e.TryGetProperty("m", out JsonElement mm) && mm.TryGetInt64(out long mid) ? mid : null),
+                        e.TryGetProperty("m", out JsonElement mm) && mm.ValueKind == JsonValueKind.Number && mm.TryGetInt64(out long mid) ? mid : null),
                 _ => null
             };
         }
-        catch (Exception ex) when (ex is JsonException or ArgumentException or FormatException)
+        catch (Exception ex) when (ex is JsonException or ArgumentException or FormatException or InvalidOperationException)
         {
             return null;
         }

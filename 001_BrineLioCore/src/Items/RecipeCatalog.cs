@@ -20,6 +20,8 @@ public sealed class RecipeCatalog
     /// </summary>
     private readonly Dictionary<string, double?> _values = new(StringComparer.Ordinal);
     private readonly Lock _lock = new();
+    /// <summary>How often the depth cap has cut a lookup off; only touched under _lock.</summary>
+    private int _cutOffs;
 
     private RecipeCatalog(Dictionary<string, Recipe> recipes)
     {
@@ -52,10 +54,15 @@ public sealed class RecipeCatalog
             return cached;
         }
 
+        var cutOffs = _cutOffs;
         double? value = null;
         // Depth cap of 8 stops cyclic or very deep recipes from recursing forever; beyond it the
         // item counts as unknown.
-        if (Find(uniqueName) is { } recipe && depth < 8)
+        if (depth >= 8)
+        {
+            _cutOffs++;
+        }
+        else if (Find(uniqueName) is { } recipe)
         {
             if (recipe.ItemValue is { } intrinsic)
             {
@@ -83,9 +90,13 @@ public sealed class RecipeCatalog
             }
         }
 
-        // Stored even when null, and a value cut off by the depth cap stays cached for later
-        // calls.
-        _values[uniqueName] = value;
+        // Stored even when null, but not when the depth cap cut off this item or one of its
+        // inputs: asked from nearer the top, it may still have a value.
+        if (_cutOffs == cutOffs)
+        {
+            _values[uniqueName] = value;
+        }
+
         return value;
     }
 

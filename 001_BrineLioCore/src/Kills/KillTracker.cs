@@ -130,7 +130,7 @@ public sealed class KillTracker
         var lostIsk = events.Where(e => e.Kind == KillKind.YourDeath).Sum(e => e.Value?.Silver ?? 0);
         var unpriced = new List<string>();
 
-        unpriced.AddRange(all.SelectMany(e => e.Victim.Equipment?.Items ?? []).Select(ItemCatalog.Find).OfType<Item>().Select(item => item.UniqueName).Distinct());
+        unpriced.AddRange(all.SelectMany(e => e.Victim.Equipment?.Items ?? []).Select(ItemCatalog.Find).OfType<Item>().Select(item => item.UniqueName).Where(name => prices.Find(name) is null).Distinct());
 
         return new KillsSnapshot(yourKills, yourDeaths, groupKills, groupDeaths, gainedIsk, lostIsk, [.. unpriced], events);
     }
@@ -208,8 +208,9 @@ public sealed class KillTracker
         }
 
         // The rebuilt tracker has no party and a fresh session, and its outbox starts empty, so
-        // reloaded events are not queued for the store again.
-        tracker._events.AddRange(seen.Select(k => k.Event));
+        // reloaded events are not queued for the store again. Like Apply, it keeps the newest
+        // EventLimit events.
+        tracker._events.AddRange(seen.Select(k => k.Event).TakeLast(EventLimit));
         return tracker;
     }
 

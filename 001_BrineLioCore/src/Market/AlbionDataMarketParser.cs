@@ -111,14 +111,14 @@ public static class AlbionDataMarketParser
                     continue;
                 // Days with a missing or non-positive average are left out, so every kept day has
                 // a usable price.
-                if (!day.TryGetProperty("avg_price", out JsonElement avg) ||
+                if (!day.TryGetProperty("avg_price", out JsonElement avg) || avg.ValueKind != JsonValueKind.Number ||
                     !avg.TryGetDouble(out double averagePrice) || averagePrice <= 0)
                     continue;
 
                 // A missing or non-integer item_count counts as zero sold instead of dropping the
                 // day.
                 int count = day.TryGetProperty("item_count", out JsonElement itemCount)
-                            && itemCount.TryGetInt32(out int n)
+                            && itemCount.ValueKind == JsonValueKind.Number && itemCount.TryGetInt32(out int n)
                     ? n
                     : 0;
                 days.Add(new MarketDay(date, averagePrice, count));
@@ -183,7 +183,7 @@ public static class AlbionDataMarketParser
     /// </summary>
     private static int? Quality(JsonElement entry) =>
         entry.TryGetProperty("quality", out JsonElement value) &&
-        value.TryGetInt32(out int quality) &&
+        value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int quality) &&
         Qualities.Contains(quality)
             ? quality
             : null;
@@ -192,7 +192,7 @@ public static class AlbionDataMarketParser
     private static MarketOffer? Offer(JsonElement entry, string field)
     {
         // Zero or negative silver marks a city with no order of that kind.
-        if (!entry.TryGetProperty(field, out JsonElement price) ||
+        if (!entry.TryGetProperty(field, out JsonElement price) || price.ValueKind != JsonValueKind.Number ||
             !price.TryGetDouble(out double silver) || silver <= 0)
             return null;
         // A price with no usable date keeps MinValue, so it sorts as the oldest report.

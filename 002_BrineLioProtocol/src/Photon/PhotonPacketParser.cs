@@ -309,16 +309,20 @@ public sealed class PhotonPacketParser
             return;
         if (assembly.IsComplete)
         {
-            // The entry is removed before dispatch, but its sequence number stays queued. Eviction
-            // skips such entries.
+            // The entry is removed before dispatch, and its sequence number leaves the queue, so
+            // the queue only holds unfinished messages.
             _current.PendingFragments.Remove(startSequenceNumber);
+            var stillPending = _current.PendingOrder.Where(_current.PendingFragments.ContainsKey).ToArray();
+            _current.PendingOrder.Clear();
+            foreach (var pending in stillPending)
+                _current.PendingOrder.Enqueue(pending);
             HandleMessage(assembly.Buffer);
         }
     }
 
     /// <summary>
-    /// The queue may hold numbers already completed, so dequeuing continues until one is actually
-    /// removed. At most one assembly is evicted per call.
+    /// Dequeuing continues until one number is actually removed. At most one assembly is evicted
+    /// per call.
     /// </summary>
     private void EvictOldestAssembly()
     {

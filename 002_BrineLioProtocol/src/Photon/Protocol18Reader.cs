@@ -344,6 +344,9 @@ internal ref struct Protocol18Reader
                 result = customItems;
                 break;
             default:
+                // Each element is taken to hold at least one byte, so element types that hold
+                // none cannot declare more elements than there are bytes left.
+                Ensure(count);
                 var items = new object?[count];
                 for (var i = 0; i < count; i++)
                     items[i] = ReadValue(elementType);
