@@ -113,7 +113,7 @@ public sealed class DamageMeter : IPartyView
     /// <summary>
     /// The local player's damage on each target, and when the first of those hits landed.
     /// </summary>
-    private readonly Dictionary<long, (DateTimeOffset LastShotAt, double Damage)> _localHitsByTarget = [];
+    private readonly Dictionary<long, (DateTimeOffset FirstHitAt, double Damage)> _localHitsByTarget = [];
 
     public DamageMeter(string? rememberedLocalName = null, string? rememberedLocalWeapon = null)
     {
@@ -221,9 +221,9 @@ public sealed class DamageMeter : IPartyView
     {
         lock (_lock)
         {
-            // LastShotAt holds the time of the first hit on the target; later hits only add damage
+            // FirstHitAt holds the time of the first hit on the target; later hits only add damage
             // (see ApplyHealthChange).
-            return _localHitsByTarget.TryGetValue(targetId, out var tally) ? (tally.LastShotAt, tally.Damage) : null;
+            return _localHitsByTarget.TryGetValue(targetId, out var tally) ? (tally.FirstHitAt, tally.Damage) : null;
         }
     }
 
@@ -594,7 +594,7 @@ public sealed class DamageMeter : IPartyView
             var snapshot = Build(fight.Totals);
             // Peers always get their roles from the default rule, even when RoleOf has been
             // replaced for the local player.
-            static CombatRole peerRole(PlayerStats p) => CombatRoles.Default(p.Weapon?.UniqueName);
+            static CombatRole PeerRole(PlayerStats p) => CombatRoles.Default(p.Weapon?.UniqueName);
             // A local name that is not shown gets no row in the snapshot, and that fight is not
             // sampled.
             var mine = snapshot.Players.FirstOrDefault(p => p.Name == me);
@@ -617,7 +617,7 @@ public sealed class DamageMeter : IPartyView
             }
 
             // The other players' samples go along with it; their roles come from their weapons.
-            var peers = snapshot.Players.Where(p => p.Name != me).Select(p => Sample(p, peerRole(p)))
+            var peers = snapshot.Players.Where(p => p.Name != me).Select(p => Sample(p, PeerRole(p)))
                 .OfType<FightSample>().ToList();
             // Peers are attached only to the local player's sample; the peer samples themselves
             // carry none.
@@ -678,7 +678,7 @@ public sealed class DamageMeter : IPartyView
 
             // The busiest stretch of these fights, over everybody shown.
             var peak = fightIds is null ? null
-                : Totals.PeakStart(totals.Where(entry => IsShown(entry.Key)).Select(entry => entry.Value), 5);
+                : Totals.PeakStart(totals.Where(entry => IsShown(entry.Key)).Select(entry => entry.Value), PeakWindowSeconds);
             return player.Details(name, peak);
         }
     }
@@ -820,7 +820,7 @@ public sealed class DamageMeter : IPartyView
 
         foreach (var fight in _fights)
         {
-            if (fight.Totals.Remove(from, out var fight_totals)) fight.TotalsOf(to).Add(fight_totals);
+            if (fight.Totals.Remove(from, out var fightTotals)) fight.TotalsOf(to).Add(fightTotals);
         }
 
         // The old name's weapon moves only if it was confirmed on our own id, and never over a
@@ -1225,7 +1225,7 @@ public sealed class DamageMeter : IPartyView
             // hit's time stays; only the first MaxLocalTargets targets are tracked.
             if (_localHitsByTarget.TryGetValue(health.TargetId, out var tally))
             {
-                _localHitsByTarget[health.TargetId] = (tally.LastShotAt, tally.Damage - health.Change);
+                _localHitsByTarget[health.TargetId] = (tally.FirstHitAt, tally.Damage - health.Change);
             }
             else if (_localHitsByTarget.Count < MaxLocalTargets)
             {
@@ -1583,13 +1583,13 @@ public sealed class DamageMeter : IPartyView
             Debuffs += other.Debuffs;
 
             // Effect tallies add up, keeping at most MaxEffectTimes times each.
-            foreach (var (applied, others) in new[] {
+            foreach (var (own, theirs) in new[] {
                     (_applied, other._applied), (_suffered, other._suffered)
                 })
             {
-                foreach (var (spell, tally) in others)
+                foreach (var (spell, tally) in theirs)
                 {
-                    var sum = TallyOf(applied, spell);
+                    var sum = TallyOf(own, spell);
                     sum.Count += tally.Count;
                     sum.Uptime += tally.Uptime;
                     // The sum never holds more than MaxEffectTimes times, so the number taken is

@@ -41,14 +41,14 @@ public sealed record DungeonPerformance(
         double Total(Func<DungeonPlayer, double> pick) => run.Players.Sum(pick);
 
         // The other party members, each with the default role of their weapon.
-        var family = run.Players
+        var peers = run.Players
             .Where(p => p.Name != me.Name)
             .Select(p => (Role: CombatRoles.Default(p.Weapon), Player: p))
             .ToList();
 
-        // The own player is matched and excluded by name, so the family list never holds the own
+        // The own player is matched and excluded by name, so the peers list never holds the own
         // entry.
-        var (stats, comparedCount, aloneInRole) = GroupGrading.Grade(role, GroupMetrics, own, family, (metric, p) => metric switch
+        var (stats, comparedCount, aloneInRole) = GroupGrading.Grade(role, GroupMetrics, own, peers, (metric, p) => metric switch
         {
             PerformanceMetric.Dps => p.DamagePerSecond,
             PerformanceMetric.DamageShare => Share(p.Damage, Total(x => x.Damage)),
@@ -85,13 +85,13 @@ public sealed record DungeonPerformance(
             ? []
             : history
                 .Where(r => !r.IsCurrent && r.Start < run.Start && r.Kind == run.Kind &&
-                            r.Me is { } at && at.Weapon == me.Weapon && (at.PartySize <= 1) == solo &&
-                            at.CombatTime >= MinCombatTime)
+                            r.Me is { } earlier && earlier.Weapon == me.Weapon && (earlier.PartySize <= 1) == solo &&
+                            earlier.CombatTime >= MinCombatTime)
                 .DistinctBy(r => r.Start)
                 .ToList();
-        var recentPartyRuns = recent.Count;
+        var comparedRuns = recent.Count;
         // Under five comparable runs, averages and bests are still reported but no grade is given.
-        var calibrating = recentPartyRuns < CalibrationRuns;
+        var calibrating = comparedRuns < CalibrationRuns;
 
         var stats = new List<PerformanceStat>();
         foreach (var (metric, group, higher, graded, partyOnly) in Metrics)
@@ -119,7 +119,7 @@ public sealed record DungeonPerformance(
                 stats.Add(new PerformanceStat(metric, group, value, avg, best, gradeValue, isBest));
             }
 
-        return new DungeonPerformance(me.Weapon, solo, recentPartyRuns, stats);
+        return new DungeonPerformance(me.Weapon, solo, comparedRuns, stats);
     }
 
     /// <summary>Grades a value against the average and best of the earlier runs: S, A, B or C.</summary>
@@ -179,7 +179,7 @@ public sealed record DungeonPerformance(
     [
         (PerformanceMetric.Dps, PerformanceGroup.Combat, true,
             [CombatRole.Dps, CombatRole.Tank, CombatRole.Pierce]),
-        (PerformanceMetric.DamageShare, PerformanceGroup.Combat, true, [default]),
+        (PerformanceMetric.DamageShare, PerformanceGroup.Combat, true, [CombatRole.Dps]),
         (PerformanceMetric.HealingPerSecond, PerformanceGroup.Combat, true, [CombatRole.Healer]),
         (PerformanceMetric.HealingShare, PerformanceGroup.Combat, true, [CombatRole.Healer]),
         (PerformanceMetric.DamageTakenPerSecond, PerformanceGroup.Survival, true, [CombatRole.Tank]),

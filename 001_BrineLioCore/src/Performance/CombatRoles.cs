@@ -21,13 +21,13 @@ public static class CombatRoles
 
       // Anything after '@' is dropped. For example, "T4_MAIN_SWORD@2" becomes "T4_MAIN_SWORD" and
       // then "MAIN_SWORD".
-      string noble = weapon.Split('@')[0];
+      string unenchanted = weapon.Split('@')[0];
 
       // The tier prefix is removed only when it has the exact form 'T', one digit, '_'. Otherwise
       // the name is kept as it is.
-      return noble.Length > 3 && noble[0] == 'T' && char.IsAsciiDigit(noble[1]) && noble[2] == '_'
-         ? noble[3..]
-         : noble;
+      return unenchanted.Length > 3 && unenchanted[0] == 'T' && char.IsAsciiDigit(unenchanted[1]) && unenchanted[2] == '_'
+         ? unenchanted[3..]
+         : unenchanted;
    }
 
    public static CombatRole Default(string? weapon)
