@@ -278,9 +278,9 @@ public sealed class GainsMeter
         {
             return;
         }
-        foreach (var (item, count) in moved.Items)
+        foreach (var (objectId, count) in moved.Items)
         {
-            if (_silverBags.TryGetValue(item, out var bag) && bag.EstimatedValue > 0)
+            if (_silverBags.TryGetValue(objectId, out var bag) && bag.EstimatedValue > 0)
             {
                 // A bag counts once per moved item, multiplied by the stack count, e.g. an
                 // estimate of 500 moved 3 times adds 1,500.

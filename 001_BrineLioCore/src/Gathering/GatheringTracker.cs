@@ -67,10 +67,10 @@ public sealed class GatheringTracker
     {
         // Ticks per slice times the cap gives the multiplier, rounded up. A 30-hour span is 360
         // base slices, so ceil(1.2) = 2 and slices are ten minutes wide, 180 in all.
-        double buckets = Math.Ceiling(span.Ticks / (double)TimelineSlice.Ticks / MaxTimelineSlices);
+        double multiplier = Math.Ceiling(span.Ticks / (double)TimelineSlice.Ticks / MaxTimelineSlices);
         // A zero or short span still yields at least one base slice, so SliceStart never divides
         // by zero.
-        return TimeSpan.FromTicks(TimelineSlice.Ticks * (long)Math.Max(1, buckets));
+        return TimeSpan.FromTicks(TimelineSlice.Ticks * (long)Math.Max(1, multiplier));
     }
 
     /// <summary>The zone recorded for a harvest made but not yet zoned in.</summary>

@@ -171,10 +171,10 @@ public static class HistoryJournal
             w.WriteNumber("cd", Math.Round(c.MyDamage));
             w.WriteNumber("cs", Math.Round(c.Seconds, 1));
         }
-        if (kill.Recap is { } atackatori)
+        if (kill.Recap is { } attackers)
         {
             w.WriteStartArray("rc");
-            foreach (DeathRecapAttacker a in atackatori)
+            foreach (DeathRecapAttacker a in attackers)
             {
                 w.WriteStartObject();
                 w.WriteString("n", a.Name);

@@ -8,13 +8,13 @@ public static class HistoryPeriods
     {
         // Midnight of the current date, kept in the caller's offset, so periods follow the
         // caller's local calendar days.
-        DateTimeOffset oldest = new(now.Date, now.Offset);
+        DateTimeOffset midnight = new(now.Date, now.Offset);
         return period switch
         {
-            HistoryPeriod.Today => oldest,
-            HistoryPeriod.Week => oldest.AddDays(-6),
-            HistoryPeriod.Month => oldest.AddDays(-29),
-            HistoryPeriod.All => oldest.AddDays(-RetentionDays + 1),
+            HistoryPeriod.Today => midnight,
+            HistoryPeriod.Week => midnight.AddDays(-6),
+            HistoryPeriod.Month => midnight.AddDays(-29),
+            HistoryPeriod.All => midnight.AddDays(-RetentionDays + 1),
             _ => null
         };
     }
@@ -23,8 +23,7 @@ public static class HistoryPeriods
     {
         // An unknown period has no start, so the MaxValue cutoff yields an empty list.
         DateTimeOffset start = Start(period, now) ?? DateTimeOffset.MaxValue;
-        IReadOnlyList<T> selected = [.. records.OfType<T>().Where(r => r.Time >= start).OrderBy(r => r.Time)];
-        return selected;
+        return [.. records.OfType<T>().Where(r => r.Time >= start).OrderBy(r => r.Time)];
     }
 
     public static readonly TimeSpan MinimumDuration = TimeSpan.FromMinutes(1);

@@ -126,13 +126,13 @@ public sealed class KillTracker
         var groupDeaths = events.Count(e => e.Kind == KillKind.GroupDeath);
         // A kill with no priced gear adds zero. Only the player's own kills and deaths count
         // toward gains and losses; party events are left out.
-        var gainedIsk = events.Where(e => e.Kind == KillKind.YourKill).Sum(e => e.Value?.Silver ?? 0);
-        var lostIsk = events.Where(e => e.Kind == KillKind.YourDeath).Sum(e => e.Value?.Silver ?? 0);
+        var killedValue = events.Where(e => e.Kind == KillKind.YourKill).Sum(e => e.Value?.Silver ?? 0);
+        var lostValue = events.Where(e => e.Kind == KillKind.YourDeath).Sum(e => e.Value?.Silver ?? 0);
         var unpriced = new List<string>();
 
         unpriced.AddRange(all.SelectMany(e => e.Victim.Equipment?.Items ?? []).Select(ItemCatalog.Find).OfType<Item>().Select(item => item.UniqueName).Where(name => prices.Find(name) is null).Distinct());
 
-        return new KillsSnapshot(yourKills, yourDeaths, groupKills, groupDeaths, gainedIsk, lostIsk, [.. unpriced], events);
+        return new KillsSnapshot(yourKills, yourDeaths, groupKills, groupDeaths, killedValue, lostValue, [.. unpriced], events);
     }
 
     /// <summary>The worth of the gear worn at death, at today's prices.</summary>

@@ -163,7 +163,7 @@ public sealed class LootTracker(IPartyView party)
     public LootSnapshot GetSnapshot(PriceBook prices)
     {
         // Party size is read outside the lock, like the other party lookups.
-        var count = party.PartySize;
+        var partySize = party.PartySize;
         lock (_lock)
         {
             // Newest first. Each entry is revalued against the given prices, and the stored
@@ -182,7 +182,7 @@ public sealed class LootTracker(IPartyView party)
             return new LootSnapshot(totals,
                 entries,
                 [.. entries.Select(e => e.Item.Item.UniqueName).Distinct()])
-                { PartySize = count, PlayTime = _playTime };
+                { PartySize = partySize, PlayTime = _playTime };
         }
     }
 
