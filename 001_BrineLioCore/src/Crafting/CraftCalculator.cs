@@ -45,7 +45,7 @@ public static class CraftCalculator
         {
             // Material offers older than the settings allow are skipped on either route.
             var route = settings.Transport
-                ? BestPrice(quotes, ingredient.UniqueName, settings, q => q.City != "Black Market")
+                ? BestPrice(quotes, ingredient.UniqueName, settings, q => q.City != BlackMarketScan.BlackMarket)
                 : BestPrice(quotes, ingredient.UniqueName, settings, q => q.City == settings.City);
             // A refunded material must have a fresh price on its route; only a non-refunded one
             // may fall back to its last known price, flagged as such with no city.
@@ -70,12 +70,12 @@ public static class CraftCalculator
                 .MaxBy(o => o.Silver);
         (double Net, DateTimeOffset Date)? sellHere = listed is null
             ? null
-            : (listed.Silver * (1 - salesTax - (settings.SellMode == MarketSellMode.Listing ? 0.025 : 0)),
+            : (listed.Silver * (1 - salesTax - (settings.SellMode == MarketSellMode.Listing ? MarketAnalysis.ListingFee : 0)),
                 listed.Date);
         // Selling to an order in the Black Market runs no listing and pays the sales tax alone.
         MarketOffer? order = family != CraftFamily.Equipment ? null
             : Fresh(quotes, uniqueName, settings,
-                    q => q.City == "Black Market" && q.Quality == 1 ? q.Buy : null)
+                    q => q.City == BlackMarketScan.BlackMarket && q.Quality == 1 ? q.Buy : null)
                 .MaxBy(o => o.Silver);
         (double Net, DateTimeOffset Date)? sellBlackMarket = order is null
             ? null
@@ -86,13 +86,13 @@ public static class CraftCalculator
         var rate = settings.ReturnRate(settings.City, recipe.Category, settings.UseFocus);
 
         // The item value may be null; it is only needed when a station fee applies.
-        var ItemValue = recipes.ItemValue(uniqueName);
+        var itemValue = recipes.ItemValue(uniqueName);
         // Without an item value the station fee cannot be priced, so a nonzero fee makes the craft
         // unpriced; with fee zero the value is not needed.
-        if (ItemValue is null && settings.StationFee > 0) return null;
+        if (itemValue is null && settings.StationFee > 0) return null;
         // The station fee is a percentage of nine eightieths of the item value per produced unit,
         // e.g. value 800, amount 1, fee 10 gives 800 * 9/80 * 10/100 = 9 silver.
-        var itemFee = (ItemValue ?? 0) * recipe.Amount * (9d / 80) * settings.StationFee / 100d;
+        var itemFee = (itemValue ?? 0) * recipe.Amount * (9d / 80) * settings.StationFee / 100d;
 
         // Cities are ranked by return rate, and the crafting city wins a tie, so it is picked only
         // when no city does better.
@@ -101,17 +101,17 @@ public static class CraftCalculator
             .ThenBy(city => city == settings.City ? 0 : 1).First();
         // The rate never drops below the crafting city's own rate; when no other city beats it,
         // making stays in the crafting city.
-        var manualRate = Math.Max(settings.ReturnRate(makeCity, recipe.Category, settings.UseFocus), rate);
-        if (manualRate == rate) makeCity = settings.City;
+        var bestRate = Math.Max(settings.ReturnRate(makeCity, recipe.Category, settings.UseFocus), rate);
+        if (bestRate == rate) makeCity = settings.City;
 
-        // A side with no price counts as double.MinValue, so the max takes the other; line 80
-        // ensures at least one side has a price.
-        var profit = Math.Max(sellHere?.Net ?? double.MinValue, sellBlackMarket?.Net ?? double.MinValue);
+        // A side with no price counts as double.MinValue, so the max takes the other; the return
+        // above ensures at least one side has a price.
+        var bestSale = Math.Max(sellHere?.Net ?? double.MinValue, sellBlackMarket?.Net ?? double.MinValue);
         var result = new CraftResult(uniqueName, family, settings.City, recipe.Amount, materials, rate,
             MaterialCost(materials, rate), itemFee,
             sellHere?.Net, sellHere?.Date, sellBlackMarket?.Net, sellBlackMarket?.Date, recipe.Focus,
             makeCity,
-            manualRate, profit - (MaterialCost(materials, manualRate) + itemFee) / recipe.Amount)
+            bestRate, bestSale - (MaterialCost(materials, bestRate) + itemFee) / recipe.Amount)
             { Category = recipe.Category, DailyBonus = DailyCraftBonuses.For(settings.DailyBonuses, recipe.Category) };
 
         // What focus saves on materials per craft against the return rate without focus, capped at the craft's
@@ -146,7 +146,7 @@ public static class CraftCalculator
     /// <summary>The most recent sell offer the market kept for the item: any city, the Black Market excluded.</summary>
     static MarketOffer? LastKnownPrice(
         IReadOnlyDictionary<string, IReadOnlyList<MarketQuote>> quotes, string uniqueName) =>
-        quotes.GetValueOrDefault(uniqueName, []).Where(q => q.City != "Black Market" && q.Quality == 1)
+        quotes.GetValueOrDefault(uniqueName, []).Where(q => q.City != BlackMarketScan.BlackMarket && q.Quality == 1)
             .Select(q => q.Sell).OfType<MarketOffer>().MaxBy(o => o.Date);
 
     /// <summary>The offers the pick takes from the item's quotes, no older than the settings allow.</summary>

@@ -13,7 +13,7 @@ public sealed record CraftPick(CraftResult Result, SalesRate CitySales, SalesRat
 {
     /// <summary>The sales rate of the market the item is sold at.</summary>
     public SalesRate SalesWhereSold =>
-        Result.SoldAt == default ? CitySales : BlackMarketSales;
+        Result.SoldAt == CraftSaleSite.City ? CitySales : BlackMarketSales;
 
     /// <summary>What the pick yields over a day of its sales: the profit per item sold and how often it sells.</summary>
     public double ProfitPerDay => Result.ProfitPerItem * SalesWhereSold.PerDay;

@@ -97,7 +97,7 @@ public static partial class CraftScan
             // Both sales rates are worked out only for kept picks, at the settings city and at the
             // Black Market, using the same period.
             ranked.Add(new CraftPick(result, SalesRateAt(item, settings.City, period, now),
-                                     SalesRateAt(item, "Black Market", period, now)));
+                                     SalesRateAt(item, BlackMarketScan.BlackMarket, period, now)));
         }
         var sorted = ranked
             .OrderByDescending(p => sort switch

@@ -29,9 +29,9 @@ public sealed class FestivityCatalog
             // unreadable value also skips the line instead of throwing.
             if (fields.Length < 3 || fields[0].Length == 0 || fields[0][0] == '#') continue;
             if (!double.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture,
-                out var pct)) continue;
+                out var bonus)) continue;
             // When an identifier appears twice, the last line wins.
-            bonuses[fields[0]] = new DailyCraftBonus(fields[1], pct);
+            bonuses[fields[0]] = new DailyCraftBonus(fields[1], bonus);
         }
         return new FestivityCatalog(bonuses);
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using BrineLio.Core.Items;
 
 namespace BrineLio.Core.Crafting;
 
@@ -75,7 +76,7 @@ public sealed class FocusSpecs
     /// Each point of efficiency divides the focus cost by this base, so cost falls geometrically.
     /// An efficiency of 100 gives about 1.00696^100 ≈ 2.0, which halves the cost.
     /// </summary>
-    private const double FocusCostBase = 1.00695555005672;
+    private const double FocusCostBase = GameRules.FocusCostReductionConstant;
     private const int SpecLevelCap = 100;
     private static readonly Lazy<FocusSpecs> Embedded = new(LoadEmbedded);
 
@@ -161,7 +162,7 @@ public sealed class FocusSpecs
                     .Where(b => b.Item2.Length == 4)
                     .Select(b => new FocusSpecBonus(double.Parse(b.Item2[0], CultureInfo.InvariantCulture),
                         int.Parse(b.Item2[1], CultureInfo.InvariantCulture), int.Parse(b.Item2[2], CultureInfo.InvariantCulture),
-                        b.Item2[3].Split(' ', StringSplitOptions.RemoveEmptyEntries), b.Item1))
+                        b.Item2[3].Split(' ', StringSplitOptions.RemoveEmptyEntries), b.Farming))
                     .ToList();
                 var titles = new Dictionary<string, string>(StringComparer.Ordinal);
                 var groupTitles = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -58,7 +58,7 @@ public static class SpecLeveling
         }
 
         // Premium multiplies the fame of every craft by one and a half.
-        var ease = premium ? 1.5 : 1;
+        var premiumBonus = premium ? CraftFame.PremiumBonus : 1;
         var options = new List<SpecOption>();
 
         // How many crafts the daily sales of the ingredients stand behind: the scarcest ingredient sets the limit. Null when no ingredient has a known sales history.
@@ -93,7 +93,7 @@ public static class SpecLeveling
 
         // The better of the order's two sales: the city's, or the black market's where it pays more.
         double? citySale = result.CitySale;
-        (double CitySilver, double CityDailySales, CraftSaleSite Site)? better = null;
+        (double Silver, double DailySales, CraftSaleSite Site)? better = null;
         // A city sale counts only when the order actually sells there.
         if (citySale is double sale && pick.CitySales.PerDay > 0)
         {
@@ -103,7 +103,7 @@ public static class SpecLeveling
         double? blackMarketSale = result.BlackMarketSale;
         // The black market replaces the city sale only when it pays strictly more; on a tie the
         // city stays.
-        if (blackMarketSale is double blackSale && pick.BlackMarketSales.PerDay > 0 && (better is not { } bestSale || blackSale > bestSale.CitySilver))
+        if (blackMarketSale is double blackSale && pick.BlackMarketSales.PerDay > 0 && (better is not { } bestSale || blackSale > bestSale.Silver))
         {
             better = (blackSale, pick.BlackMarketSales.PerDay, CraftSaleSite.BlackMarket);
         }
@@ -116,7 +116,7 @@ public static class SpecLeveling
             var perDay = (int)Math.Max(1, Math.Floor(dailySales * SellDays / result.Amount));
             // The cost of a sale is the cost of the items less what they bring, negative when the
             // craft makes a profit.
-            options.Add(new SpecOption(pick, SpecUse.Sell, perCraft * ease, (result.CostPerItem - silver) * result.Amount, !CraftFame.IsMeasured(result.UniqueName, result.Family, SpecUse.Sell)) { MaxCrafts = perDay, IngredientCrafts = fromIngredients, SoldAt = site });
+            options.Add(new SpecOption(pick, SpecUse.Sell, perCraft * premiumBonus, (result.CostPerItem - silver) * result.Amount, !CraftFame.IsMeasured(result.UniqueName, result.Family, SpecUse.Sell)) { MaxCrafts = perDay, IngredientCrafts = fromIngredients, SoldAt = site });
         }
 
         // Studying is open only to the families that allow it.
@@ -124,7 +124,7 @@ public static class SpecLeveling
         {
             // Studying brings 4.025 times the fame of a craft and costs the full investment of one
             // craft, with no sales limit.
-            options.Add(new SpecOption(pick, SpecUse.Study, perCraft * 4.025 * ease, result.InvestmentFor(1), !CraftFame.IsMeasured(result.UniqueName, result.Family, SpecUse.Study)) { IngredientCrafts = fromIngredients });
+            options.Add(new SpecOption(pick, SpecUse.Study, perCraft * 4.025 * premiumBonus, result.InvestmentFor(1), !CraftFame.IsMeasured(result.UniqueName, result.Family, SpecUse.Study)) { IngredientCrafts = fromIngredients });
         }
 
         return options;
