@@ -55,5 +55,5 @@ public static class BlackMarketFlips
     /// <summary>The highest-paying Black Market order at <paramref name="quality"/> or at any lower quality, which an item of
     /// <paramref name="quality"/> can fill; null when none match.</summary>
     internal static ScannedPrice? BestOrder(IReadOnlyList<ScannedPrice>? prices, int quality)
-        => prices?.Where(p => p.Location == "Black Market" && p.Quality <= quality).MaxBy(p => p.Silver);
+        => prices?.Where(p => p.Location == BlackMarketScan.BlackMarket && p.Quality <= quality).MaxBy(p => p.Silver);
 }

@@ -63,7 +63,7 @@ public sealed partial class ItemSearch
         // The words are joined back with single spaces so that the prefix test compares against
         // the same form that Simplify produces for names.
         var start = string.Join(' ', words);
-        var matches = new List<(ItemMatch Match, bool BaseName, int Length)>();
+        var matches = new List<(ItemMatch Match, bool StartsWith, int Length)>();
         foreach (var family in _families)
         {
             // Only enchantment 0 variants are considered, unless a tier has none; then its enchanted
@@ -92,7 +92,7 @@ public sealed partial class ItemSearch
         // Prefix matches come first, then families with tiers, then shorter names, and ties are
         // broken by family key so the order is always the same.
         return [.. matches
-            .OrderByDescending(m => m.BaseName)
+            .OrderByDescending(m => m.StartsWith)
             .ThenByDescending(m => m.Match.Family.Tiers.Count > 0)
             .ThenBy(m => m.Length)
             .ThenBy(m => m.Match.Family.Key, StringComparer.Ordinal)

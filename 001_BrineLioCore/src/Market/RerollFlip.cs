@@ -38,18 +38,18 @@ public static class RerollFlip
                 // A rung left at negative infinity has neither a price nor a priceable roll.
                 if (step.Sells || double.IsNegativeInfinity(step.Value))
                     continue; // selling here beats rolling, or the rung has no price
-                // where: the lowest rung above the order at which the plan sells.
-                int where = Enumerable.Range(paying.Quality + 1, Masterpiece - paying.Quality)
+                // target: the lowest rung above the order at which the plan sells.
+                int target = Enumerable.Range(paying.Quality + 1, Masterpiece - paying.Quality)
                     .First(q => plan[q].Sells);
                 // the dates of every order the plan sells to from this rung on.
-                List<DateTimeOffset> cost = Enumerable.Range(paying.Quality, Masterpiece - paying.Quality + 1)
+                List<DateTimeOffset> orderDates = Enumerable.Range(paying.Quality, Masterpiece - paying.Quality + 1)
                     .Where(q => plan[q].Sells && orders[q] is not null)
                     .Select(q => orders[q]!.Date)
                     .Distinct()
                     .ToList();
                 offers.Add(new RerollOffer(
-                    name, city, paying.Quality, paying.Silver, paying.Date, where,
-                    step.Rerolls, step.Cost, step.Sale / keep, value, cost));
+                    name, city, paying.Quality, paying.Silver, paying.Date, target,
+                    step.Rerolls, step.Cost, step.Sale / keep, value, orderDates));
             }
         }
         return offers;
@@ -74,22 +74,22 @@ public static class RerollFlip
 
     static Step[] Plan(ScannedPrice?[] orders, double keep, double itemValue)
     {
-        var step = new Step[Masterpiece + 1];
+        var plan = new Step[Masterpiece + 1];
         // Rungs are decided from the top down because a roll's value depends on the choices
         // already made above it.
-        for (int s = Masterpiece; s >= 1; s--)
+        for (int q = Masterpiece; q >= 1; q--)
         {
-            double red = orders[s] is { } o ? o.Silver * keep : double.NegativeInfinity;
+            double sell = orders[q] is { } o ? o.Silver * keep : double.NegativeInfinity;
             // Masterpiece is the top rung and cannot be rolled higher, so its only choice is to
             // sell.
-            Step? roll = s >= Masterpiece ? null : Reroll(step, s, itemValue);
+            Step? roll = q >= Masterpiece ? null : Reroll(plan, q, itemValue);
             // Rolling wins only when strictly better; on a tie, or when neither branch has a
             // price, the rung sells, at negative infinity in the latter case.
-            step[s] = roll is { } r && r.Value > red
+            plan[q] = roll is { } r && r.Value > sell
                 ? r
-                : new Step(true, red, red, 0d, 0d);
+                : new Step(true, sell, sell, 0d, 0d);
         }
-        return step;
+        return plan;
     }
 
     /// <summary>What rolling from rung <paramref name="quality"/> is expected

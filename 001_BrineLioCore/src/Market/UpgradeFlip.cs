@@ -47,8 +47,8 @@ public static class UpgradeFlip
         {
             // The second part of the tier is read as the blank's current enchantment level; blanks
             // already at the maximum have no step left and are skipped.
-            int tier = BlackMarketScan.TierOf(unique).Item2;
-            if (BlackMarketScan.CategoryOf(unique) is null || tier >= MaxEnchantment)
+            int enchantment = BlackMarketScan.TierOf(unique).Enchantment;
+            if (BlackMarketScan.CategoryOf(unique) is null || enchantment >= MaxEnchantment)
                 continue;
             // The part before '@' names the item at level 0, so each level's name is rebuilt from
             // it.
@@ -60,7 +60,7 @@ public static class UpgradeFlip
                 List<UpgradeMaterial> bought = [];
                 // For a blank at level 1 with a maximum of 3, this prices the 1→2 and 2→3 steps
                 // and can yield offers for @2 and @3.
-                for (int level = tier; level < MaxEnchantment; level++)
+                for (int level = enchantment; level < MaxEnchantment; level++)
                 {
                     // A level-0 item is listed under its bare name, with no '@0' suffix.
                     IReadOnlyList<RecipeInput>? step = recipes.Find(level == 0 ? baseUnique : $"{baseUnique}@{level}")?.Upgrade;
