@@ -42,9 +42,9 @@ public sealed record CraftTabSettings
     /// MinTier and MaxTier pass to the filter unchecked; a minimum above the maximum is not
     /// rejected here.
     /// </summary>
-    public int MinTier { get; init; } = 4;
+    public int MinTier { get; init; } = CraftScan.MinTier;
 
-    public int MaxTier { get; init; } = 8;
+    public int MaxTier { get; init; } = CraftScan.MaxTier;
 
     /// <summary>
     /// In silver.

@@ -151,10 +151,10 @@ public static class SettingsSerializer
             // string loads as Silver.
             writer.WriteString("sort", bm.Sort switch
             {
-                BrineLio.Core.Market.MarketSort.Share => "share",
-                BrineLio.Core.Market.MarketSort.Sales => "sales",
-                BrineLio.Core.Market.MarketSort.BuyPrice => "buyPrice",
-                BrineLio.Core.Market.MarketSort.BlackMarketPrice => "blackMarketPrice",
+                MarketSort.Share => "share",
+                MarketSort.Sales => "sales",
+                MarketSort.BuyPrice => "buyPrice",
+                MarketSort.BlackMarketPrice => "blackMarketPrice",
                 _ => "silver",
             });
             writer.WriteEndObject();
@@ -514,7 +514,7 @@ public static class SettingsSerializer
             var favorite = new MarketFavorite(item, quality);
             // Duplicate detection uses MarketFavorite's equality. Entries beyond the fiftieth
             // valid one are skipped, so the first 50 survive in file order.
-            if (!favorites.Contains(favorite) && favorites.Count < 50)
+            if (!favorites.Contains(favorite) && favorites.Count < MarketSettings.MaxFavorites)
                 favorites.Add(favorite);
         }
         return favorites;
@@ -668,7 +668,7 @@ public static class SettingsSerializer
                     levels[property.Name] = level;
         return new FocusTabSettings
         {
-            Points = (int)Math.Clamp(Number(element, "points", 30000),
+            Points = (int)Math.Clamp(Number(element, "points", FocusTabSettings.MaxPoints),
                 0, 1_000_000),
             CropPlots = (int)Math.Clamp(Number(element, "cropPlots", 0), 0, 10000),
             AnimalPlots = (int)Math.Clamp(Number(element, "animalPlots", 0), 0, 10000),
@@ -684,14 +684,14 @@ public static class SettingsSerializer
         if (!TryGetObject(root, "spec", out JsonElement element))
             return new SpecTabSettings();
         // The level is read first because it is the lower bound for the target.
-        int level = (int)Math.Clamp(Number(element, "level", 0), 0, 100);
+        int level = (int)Math.Clamp(Number(element, "level", 0), 0, SpecTabSettings.MaxLevel);
         double maxCrafts = Number(element, "maxCraftsPerItem", 0);
         return new SpecTabSettings
         {
             Node = element.TryGetProperty("node", out JsonElement node) && node.ValueKind == JsonValueKind.String
                 ? node.GetString() ?? string.Empty : string.Empty,
             Level = level,
-            Target = (int)Math.Clamp(Number(element, "target", 100), level, 100),
+            Target = (int)Math.Clamp(Number(element, "target", SpecTabSettings.MaxLevel), level, SpecTabSettings.MaxLevel),
             MasteryLevel = (int)Math.Clamp(Number(element, "masteryLevel", 0), 0, 100),
             MaxCraftsPerItem = maxCrafts >= 1 ? (int)Math.Min(maxCrafts, 1_000_000) : null,
             StockReports = ReadStockReports(element),
@@ -739,8 +739,8 @@ public static class SettingsSerializer
         int maxTier = (int)Number(element, "maxTier", defaults.MaxTier);
         // These are the same tier rules as the black market: both must be in 4..8 and ordered, or
         // both reset.
-        if (minTier is < 4 or > 8
-            || maxTier is < 4 or > 8
+        if (minTier is < CraftScan.MinTier or > CraftScan.MaxTier
+            || maxTier is < CraftScan.MinTier or > CraftScan.MaxTier
             || minTier > maxTier)
             (minTier, maxTier) = (defaults.MinTier, defaults.MaxTier);
         // IsDefined rejects numeric strings that TryParse would otherwise turn into undefined
@@ -767,7 +767,7 @@ public static class SettingsSerializer
             Sort = sort,
             ScanDepth = scanDepth,
             SalesPeriodDays = salesPeriodDays,
-            Quantity = (int)Math.Clamp(Number(element, "quantity", 1), 1, 100000),
+            Quantity = (int)Math.Clamp(Number(element, "quantity", 1), 1, CraftTabSettings.MaxQuantity),
             Transport = Boolean(element, "transport", false),
             SpecLevel = (int)Math.Clamp(Number(element, "specLevel", 0), 0, 100),
             UnitPrices = Boolean(element, "unitPrices", false),
@@ -807,7 +807,7 @@ public static class SettingsSerializer
                 || !GameTerms.CraftCategoryKeys.Contains(category)
                 || !DailyCraftBonuses.Values.Contains(Number(entry, "bonus", 0))
                 || entries.Any(b => b.Category == category)
-                || entries.Count >= 4)
+                || entries.Count >= DailyCraftBonuses.MaxCount)
                 continue;
             entries.Add(new DailyCraftBonus(category, Number(entry, "bonus", 0)));
         }
