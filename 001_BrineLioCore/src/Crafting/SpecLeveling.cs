@@ -398,10 +398,8 @@ public static class SpecLeveling
     /// </returns>
     private static IReadOnlyList<SpecOption> Order(IEnumerable<SpecOption> options)
     {
-        var list = new List<SpecOption>();
         // The name and the use keep the order stable when the bands and costs tie.
-        list.AddRange(options.OrderByDescending(o => SalesBand(o.SalesPerDay)).ThenBy(o => o.CostPerFame).ThenBy(o => o.UniqueName, StringComparer.Ordinal).ThenBy(o => o.Use));
         // The list is handed out through a read-only view.
-        return list.AsReadOnly();
+        return options.OrderByDescending(o => SalesBand(o.SalesPerDay)).ThenBy(o => o.CostPerFame).ThenBy(o => o.UniqueName, StringComparer.Ordinal).ThenBy(o => o.Use).ToList().AsReadOnly();
     }
 }

@@ -16,12 +16,10 @@ public static class BlackMarketFlips
     public static IReadOnlyList<BlackMarketFlipPick<T>> Top<T>(IEnumerable<T> offers, BlackMarketFilter filter, DateTimeOffset now, bool premium, MarketSort sort,
         Func<T, SalesRate>? sales = null, int count = int.MaxValue) where T : IBlackMarketFlip
     {
-        var picks = new List<BlackMarketFlipPick<T>>();
-
         // Filtering by sales happens before grouping, so an item's best offer is chosen only among
         // offers that already sell enough, and a low-selling offer cannot displace a qualifying
         // one. When sales is null, every offer gets the default SalesRate.
-        picks.AddRange(offers.Where(o => o.City == filter.City && filter.Accepts(o, now, premium))
+        return offers.Where(o => o.City == filter.City && filter.Accepts(o, now, premium))
                              .Select(o => new BlackMarketFlipPick<T>(o, sales?.Invoke(o) ?? default))
                              .Where(p => p.Sales.PerDay >= filter.MinSalesPerDay)
                              .GroupBy(p => p.Offer.UniqueName, StringComparer.Ordinal)
@@ -36,9 +34,7 @@ public static class BlackMarketFlips
                              })
                              .ThenByDescending(p => p.Offer.Profit(premium))
                              .ThenBy(p => p.Offer.UniqueName, StringComparer.Ordinal)
-                             .Take(count));
-
-        return picks.AsReadOnly();
+                             .Take(count).ToList().AsReadOnly();
     }
 
     /// <summary>The scanned prices of each item, keyed by the item's unique name. Items without prices are dropped; when

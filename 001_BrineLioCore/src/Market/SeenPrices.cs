@@ -72,12 +72,10 @@ public sealed partial class SeenPrices
     {
         using(_lock.EnterScope())
         {
-            var result=new List<MarketQuote>();
-            result.AddRange(quotes.Select(quote=>
+            return quotes.Select(quote=>
                 _seen.TryGetValue((quote.UniqueName,quote.City,quote.Quality),out var seen)
                     ?quote with{Sell=Newer(quote.Sell,seen.Sell),Buy=Newer(quote.Buy,seen.Buy)}
-                    :quote));
-            return result;
+                    :quote).ToList();
         }
     }
     // Per item name in the given city: the lowest seen sell across qualities,

@@ -29,10 +29,10 @@ public sealed record DonorBoard(string Currency, decimal? MonthlyGoal, decimal R
     public bool IsEmpty => Donors.Count == 0 && SilverDonors.Count == 0;
 
     /// <summary>The podium: top three gold, in rank order.</summary>
-    public IReadOnlyList<RankedDonor> Podium { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Take(3)); return values.AsReadOnly(); } }
+    public IReadOnlyList<RankedDonor> Podium => Donors.Take(3).ToList().AsReadOnly();
 
     /// <summary>Everyone beyond the podium, in rank order.</summary>
-    public IReadOnlyList<RankedDonor> Others { get { var values = new List<RankedDonor>(); values.AddRange(Donors.Skip(3)); return values.AsReadOnly(); } }
+    public IReadOnlyList<RankedDonor> Others => Donors.Skip(3).ToList().AsReadOnly();
 
     /// <summary>Month progress in [0, 1]; 0 without a positive goal.</summary>
     public double GoalProgress => MonthlyGoal is > 0m
@@ -85,14 +85,12 @@ public sealed record DonorBoard(string Currency, decimal? MonthlyGoal, decimal R
             entries.Add((donorName.Length <= MaxNameLength ? donorName : donorName[..MaxNameLength], amount));
         }
         // rank canonically by amount descending, ties by name
-        var ranked = new List<RankedDonor>();
         // Ties compare names without regard to case, so "bob" and "Bob" with equal amounts keep
         // their input order. Ranks start at 1 and follow the sorted order, with no shared ranks
         // for ties.
-        ranked.AddRange(entries.OrderByDescending(e => e.Amount)
+        return entries.OrderByDescending(e => e.Amount)
             .ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
-            .Select((e, i) => new RankedDonor(i + 1, e.Name, e.Amount)));
-        return ranked.AsReadOnly();
+            .Select((e, i) => new RankedDonor(i + 1, e.Name, e.Amount)).ToList().AsReadOnly();
     }
 
     private static string? Text(JsonElement element, string name)

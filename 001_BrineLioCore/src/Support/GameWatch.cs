@@ -50,10 +50,10 @@ public static class GameWatch
         // both false yields None whatever the settings.
         return (wasRunning, isRunning) switch
         {
-            (false, true) => (GameAction)((settings.ShowWithGame ? GameAction.Show : GameAction.None)
-                | (settings.CaptureWithGame ? GameAction.CaptureResume : GameAction.None)),
-            (true, false) => (GameAction)((settings.HideWithGame ? GameAction.Hide : GameAction.None)
-                | (settings.CaptureWithGame ? GameAction.CapturePause : GameAction.None)),
+            (false, true) => (settings.ShowWithGame ? GameAction.Show : GameAction.None)
+                | (settings.CaptureWithGame ? GameAction.CaptureResume : GameAction.None),
+            (true, false) => (settings.HideWithGame ? GameAction.Hide : GameAction.None)
+                | (settings.CaptureWithGame ? GameAction.CapturePause : GameAction.None),
             _ => GameAction.None
         };
     }

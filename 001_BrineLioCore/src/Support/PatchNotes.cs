@@ -26,9 +26,7 @@ public static class PatchNotes
     // Split from For(string) so the language fallback can be checked against a known entry list.
     public static IReadOnlyList<PatchNoteVersion> For(IReadOnlyList<Entry> entries, string languageCode)
     {
-        var result = new List<PatchNoteVersion>();
-        result.AddRange(entries.Select(e => new PatchNoteVersion(e.Version, e.Date, Pick(e.Notes, languageCode))));
-        return result.ToArray();
+        return entries.Select(e => new PatchNoteVersion(e.Version, e.Date, Pick(e.Notes, languageCode))).ToArray();
     }
 
     /// <summary>Whether to show the notes: never on the first launch, otherwise when no version was seen yet
@@ -83,9 +81,7 @@ public static class PatchNotes
             // a partial list.
             return Array.Empty<Entry>();
         }
-        var sorted = new List<Entry>();
-        sorted.AddRange(entries.OrderByDescending(e => Normalize(e.Version)));
-        return sorted.ToArray();
+        return entries.OrderByDescending(e => Normalize(e.Version)).ToArray();
     }
 
     private static IReadOnlyList<string> Pick(IReadOnlyDictionary<string, IReadOnlyList<string>> notes, string languageCode)
