@@ -15,12 +15,12 @@ public sealed class AlbionMessageDecoder
     // Photon carries the event code under 252 and the operation code under 253. A code above the
     // highest known one is resolved through its high byte when its low byte is zero; anything
     // else is left as it is and ends up ignored.
-    private static readonly ushort MaxOperationCode = (ushort)Enum.GetValues<OperationCode>().Max(c => (ushort)c);
+    private static readonly ushort MaxOperationCode = Enum.GetValues<OperationCode>().Max(c => (ushort)c);
     /// <summary>
     /// Both maxima come from the highest value in each enum, so adding an enum member raises the
     /// bound that TryResolveCode checks codes against.
     /// </summary>
-    private static readonly ushort MaxEventCode = (ushort)Enum.GetValues<EventCode>().Max(c => (ushort)c);
+    private static readonly ushort MaxEventCode = Enum.GetValues<EventCode>().Max(c => (ushort)c);
     private const byte EventCodeKey = 252;
     private const byte OperationCodeKey = 253;
 
@@ -124,14 +124,14 @@ public sealed class AlbionMessageDecoder
             EventCode.NewLootChest => DecodeLootChest(parameters, timestamp, output),
             EventCode.NewSimpleItem => DecodeItem(parameters, timestamp, output, isEquipment: false),
             EventCode.NewEquipmentItem => DecodeItem(parameters, timestamp, output, isEquipment: true),
-            EventCode.NewLoot => ParameterReader.TryGetInt64(parameters, 0, out var cornerId)
-                ? Add(output, new LootContainerAppeared(timestamp, cornerId)) : false,
-            EventCode.AttachItemContainer => ParameterReader.TryGetInt64(parameters, 0, out var containerCharacter)
+            EventCode.NewLoot => ParameterReader.TryGetInt64(parameters, 0, out var containerObjectId)
+                ? Add(output, new LootContainerAppeared(timestamp, containerObjectId)) : false,
+            EventCode.AttachItemContainer => ParameterReader.TryGetInt64(parameters, 0, out var containerOwnerId)
                 && ParameterReader.TryGetGuid(parameters, 1, out var containerGuid)
-                    ? Add(output, new ItemContainerOpened(timestamp, containerCharacter, containerGuid)) : false,
+                    ? Add(output, new ItemContainerOpened(timestamp, containerOwnerId, containerGuid)) : false,
             EventCode.RewardGranted => DecodeReward(parameters, timestamp, output),
-            EventCode.LootChestOpened => ParameterReader.TryGetInt64(parameters, 0, out var openedCorner)
-                ? Add(output, new ChestOpened(timestamp, openedCorner)) : false,
+            EventCode.LootChestOpened => ParameterReader.TryGetInt64(parameters, 0, out var openedChestId)
+                ? Add(output, new ChestOpened(timestamp, openedChestId)) : false,
             EventCode.PartyJoined => DecodePartyJoined(parameters, timestamp, output),
             EventCode.PartyPlayerJoined => DecodePartyMember(parameters, timestamp, output, required: true),
             EventCode.PartyPlayerUpdated => DecodePartyMember(parameters, timestamp, output, required: false),
@@ -180,7 +180,7 @@ public sealed class AlbionMessageDecoder
             Statistics.AddDecodeFailure();
     }
 
-    // 0 the object id, 2 the health, 3 the change, 6 the cast item, 7 the duration in ms; parallel
+    // 0 the object id, 2 the health, 3 the change, 6 the causer, 7 the spell; parallel
     // arrays when several objects changed in one message.
     private static bool DecodeHealthUpdates(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
@@ -199,12 +199,12 @@ public sealed class AlbionMessageDecoder
             {
                 double change = ParameterReader.TryConvertToDouble(ParameterReader.ElementOrScalar(parameters, 3, i), out var raw)
                     ? raw : 0;
-                long? castItem = ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 6, i), out var castItemId)
-                    ? castItemId : null;
-                // A negative duration is treated as absent rather than passed on.
-                int? totalMs = ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 7, i), out var ticks) && ticks >= 0
-                    ? (int)ticks : null;
-                output.Add(new HealthChanged(timestamp, id, castItem, health, change, totalMs));
+                long? causerId = ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 6, i), out var causer)
+                    ? causer : null;
+                // A negative spell index is treated as absent rather than passed on.
+                int? spellIndex = ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 7, i), out var spell) && spell >= 0
+                    ? (int)spell : null;
+                output.Add(new HealthChanged(timestamp, id, causerId, health, change, spellIndex));
                 decoded = true;
             }
         }
@@ -255,18 +255,18 @@ public sealed class AlbionMessageDecoder
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
         // A tally is read only when its half of the payload is actually there.
-        bool hasMighty = ParameterReader.TryGetInt64(parameters, 1, out var mightyBefore);
+        bool hasMight = ParameterReader.TryGetInt64(parameters, 1, out var might);
         bool hasFavor = ParameterReader.TryGetInt64(parameters, 4, out var favor);
         // Either tally alone is enough. The missing one is reported as 0.
-        if (!hasMighty && !hasFavor)
+        if (!hasMight && !hasFavor)
             return false;
         output.Add(new MightAndFavorGained(timestamp,
-            (hasMighty ? mightyBefore : 0) / 10000.0,
+            (hasMight ? might : 0) / 10000.0,
             (hasFavor ? favor : 0) / 10000.0));
         return true;
     }
 
-    // 3 the amount, 5 the part deducted from it, 0 the total.
+    // 3 the amount, 5 the part deducted from it, 0 the collector.
     private static bool DecodeTakeSilver(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
@@ -277,36 +277,36 @@ public sealed class AlbionMessageDecoder
         // For example, an amount of 50000 with 5000 deducted gives (50000 - 5000) / 10000 = 4.5
         // silver.
         output.Add(new SilverGained(timestamp, (amount - deducted) / 10000.0,
-            ParameterReader.TryGetInt64(parameters, 0, out var total) ? total : null));
+            ParameterReader.TryGetInt64(parameters, 0, out var collectorId) ? collectorId : null));
         return true;
     }
 
     private static bool DecodeHarvestFinished(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
-        if (!ParameterReader.TryGetInt64(parameters, 4, out var mined)
-            || !ParameterReader.TryGetInt64(parameters, 5, out var fiber))
+        if (!ParameterReader.TryGetInt64(parameters, 4, out var itemIndex)
+            || !ParameterReader.TryGetInt64(parameters, 5, out var quantity))
             return false;
-        // Keys 6 and 7 are optional and default to 0. They are added to fiber in the second count,
+        // Keys 6 and 7 are optional and default to 0. They are added to the quantity in the second count,
         // while key 4 is reported on its own.
-        long woodSilk = ParameterReader.TryGetInt64(parameters, 6, out var w) ? w : 0;
-        long records = ParameterReader.TryGetInt64(parameters, 7, out var r) ? r : 0;
-        output.Add(new ResourceGathered(timestamp, (int)mined, (int)(fiber + woodSilk + records),
-            ParameterReader.TryGetInt64(parameters, 0, out var total) ? total : null));
+        long firstExtra = ParameterReader.TryGetInt64(parameters, 6, out var w) ? w : 0;
+        long secondExtra = ParameterReader.TryGetInt64(parameters, 7, out var r) ? r : 0;
+        output.Add(new ResourceGathered(timestamp, (int)itemIndex, (int)(quantity + firstExtra + secondExtra),
+            ParameterReader.TryGetInt64(parameters, 0, out var harvesterId) ? harvesterId : null));
         return true;
     }
 
-    // 1 item pool type, 3 amount.
+    // 1 item index, 3 amount.
     private static bool DecodeReward(IReadOnlyDictionary<byte, object> parameters, DateTimeOffset timestamp,
         ICollection<GameMessage> output)
     {
-        // Pool and count must fit in an int, and the count must be positive, so the casts below
+        // Item index and count must fit in an int, and the count must be positive, so the casts below
         // cannot wrap.
-        if (!ParameterReader.TryGetInt64(parameters, 1, out var itemPool)
+        if (!ParameterReader.TryGetInt64(parameters, 1, out var itemIndex)
             || !ParameterReader.TryGetInt64(parameters, 3, out var count)
-            || itemPool < 0 || itemPool > int.MaxValue || count <= 0 || count > int.MaxValue)
+            || itemIndex < 0 || itemIndex > int.MaxValue || count <= 0 || count > int.MaxValue)
             return false;
-        output.Add(new ItemRewarded(timestamp, (int)itemPool, (int)count));
+        output.Add(new ItemRewarded(timestamp, (int)itemIndex, (int)count));
         return true;
     }
 
@@ -327,11 +327,11 @@ public sealed class AlbionMessageDecoder
             return false;
         // A missing quantity means a single item.
         int count = ParameterReader.TryGetInt64(parameters, 2, out var quantity) ? (int)quantity : 1;
-        // Fame uses the same ×10000 fixed point as the other tallies and is 0 when absent.
-        double fame = ParameterReader.TryGetInt64(parameters, 4, out var f) ? f / 10000.0 : 0;
-        output.Add(new ItemAppeared(timestamp, instance, (int)itemId, count, fame,
-            isEquipment && ParameterReader.TryGetInt64(parameters, 7, out var recipient)
-                ? (int)recipient : null));
+        // The estimated value uses the same ×10000 fixed point as the other tallies and is 0 when absent.
+        double estimatedValue = ParameterReader.TryGetInt64(parameters, 4, out var f) ? f / 10000.0 : 0;
+        output.Add(new ItemAppeared(timestamp, instance, (int)itemId, count, estimatedValue,
+            isEquipment && ParameterReader.TryGetInt64(parameters, 7, out var quality)
+                ? (int)quality : null));
         return true;
     }
 
@@ -365,23 +365,23 @@ public sealed class AlbionMessageDecoder
         ICollection<GameMessage> output)
     {
         if (!ParameterReader.TryGetInt64(parameters, 0, out var chestId)
-            || !ParameterReader.TryGetString(parameters, 3, out var chestName))
+            || !ParameterReader.TryGetString(parameters, 3, out var chestType))
             return false;
-        output.Add(new ChestAppeared(timestamp, chestId, chestName));
+        output.Add(new ChestAppeared(timestamp, chestId, chestType));
         return true;
     }
 
     private static bool DecodeLeave(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
-        if (!ParameterReader.TryGetInt64(parameters, 0, out var object1))
+        if (!ParameterReader.TryGetInt64(parameters, 0, out var objectId))
             return false;
-        output.Add(new ObjectLeft(timestamp, object1));
+        output.Add(new ObjectLeft(timestamp, objectId));
         return true;
     }
 
-    // 0 the character, 1 the effect ids, 4 the durations, 9 a bit mask of the effects that carry
-    // an expiration, 10 those expirations in order.
+    // 0 the character, 1 the effect ids, 4 the start times, 9 a bit mask of the effects that carry
+    // a caster, 10 those casters in order.
     private static bool DecodeSpellEffects(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
@@ -394,70 +394,70 @@ public sealed class AlbionMessageDecoder
             output.Add(new SpellEffectsUpdated(timestamp, character, []));
             return true;
         }
-        // Missing durations fall back to an empty array, so every effect gets duration 0.
-        Array durations = parameters.TryGetValue(4, out var rawDurations) && rawDurations is Array ds1 ? ds1 : Array.Empty<long>();
-        byte[] stacking = parameters.TryGetValue(9, out var rawStacks) && rawStacks is byte[] ss ? ss : [];
-        // A byte[] expiration list is boxed element by element, so both forms are read through
+        // Missing start times fall back to an empty array, so every effect gets start 0.
+        Array starts = parameters.TryGetValue(4, out var rawStarts) && rawStarts is Array ds1 ? ds1 : Array.Empty<long>();
+        byte[] casterMask = parameters.TryGetValue(9, out var rawCasterMask) && rawCasterMask is byte[] ss ? ss : [];
+        // A byte[] caster list is boxed element by element, so both forms are read through
         // GetValue the same way.
-        Array expirations = parameters.TryGetValue(10, out var rawExpirations) && rawExpirations is Array es && es is not byte[]
-            ? es : parameters.TryGetValue(10, out var rawExpirations2) && rawExpirations2 is byte[] eb
+        Array casters = parameters.TryGetValue(10, out var rawCasters) && rawCasters is Array es && es is not byte[]
+            ? es : parameters.TryGetValue(10, out var rawCasters2) && rawCasters2 is byte[] eb
             ? eb.Select(b => (object)b).ToArray() : [];
         var effects = new List<ActiveSpellEffect>(ids.Length);
-        int expirationIndex = 0;
+        int casterIndex = 0;
         for (int i = 0; i < ids.Length; ++i)
         {
             if (!ParameterReader.TryConvertToInt64(ids.GetValue(i), out var id))
                 return false;
-            long? expiration = null;
+            long? casterId = null;
             // Bit i % 8 of byte i / 8 is tested, with the lowest bit first. For example, effect 10
             // checks byte 1 against mask 0x04. Effects beyond the end of the mask carry no
-            // expiration.
-            if (i / 8 < stacking.Length && (stacking[i / 8] & 1 << i % 8) != 0)
+            // caster.
+            if (i / 8 < casterMask.Length && (casterMask[i / 8] & 1 << i % 8) != 0)
             {
-                // Expirations are consumed in order only for effects whose bit is set. Running out
+                // Casters are consumed in order only for effects whose bit is set. Running out
                 // of them, or hitting an unreadable one, fails the whole message rather than
                 // misaligning the rest.
-                if (expirationIndex >= expirations.Length
-                    || !ParameterReader.TryConvertToInt64(expirations.GetValue(expirationIndex++), out var stamp))
+                if (casterIndex >= casters.Length
+                    || !ParameterReader.TryConvertToInt64(casters.GetValue(casterIndex++), out var caster))
                     return false;
-                expiration = stamp;
+                casterId = caster;
             }
-            long duration = i < durations.Length && ParameterReader.TryConvertToInt64(
-                durations.GetValue(i), out var t) ? t : 0;
-            effects.Add(new ActiveSpellEffect((int)id, duration, expiration));
+            long start = i < starts.Length && ParameterReader.TryConvertToInt64(
+                starts.GetValue(i), out var t) ? t : 0;
+            effects.Add(new ActiveSpellEffect((int)id, start, casterId));
         }
         output.Add(new SpellEffectsUpdated(timestamp, character, effects));
         return true;
     }
 
-    // 0 type, 1 state, 2 object id, 3/4 start and end in ticks.
+    // 0 type, 1 category, 2 unique name, 3/4 start and end in ticks.
     private static bool DecodeFestivities(IReadOnlyDictionary<byte, object> parameters,
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
-        // The count comes from the object-id array at key 2. Without it the message fails.
+        // The count comes from the unique-name array at key 2. Without it the message fails.
         if (ParameterReader.ArrayLength(parameters, 2) is not { } count)
             return false;
-        var occasions = new List<Festivity>(count);
+        var festivities = new List<Festivity>(count);
         for (int i = 0; i < count; ++i)
         {
-            // Entries without a non-empty object id or without valid start and end times are
+            // Entries without a non-empty unique name or without valid start and end times are
             // skipped. The update is still published, even when this leaves it empty.
-            if (ParameterReader.ElementOrScalar(parameters, 2, i) is not string objectId || objectId.Length == 0
-                || BankTime(ParameterReader.ElementOrScalar(parameters, 3, i)) is not { } beginning
-                || BankTime(ParameterReader.ElementOrScalar(parameters, 4, i)) is not { } close)
+            if (ParameterReader.ElementOrScalar(parameters, 2, i) is not string uniqueName || uniqueName.Length == 0
+                || ReadUtcTime(ParameterReader.ElementOrScalar(parameters, 3, i)) is not { } beginning
+                || ReadUtcTime(ParameterReader.ElementOrScalar(parameters, 4, i)) is not { } end)
                 continue;
-            // A missing type becomes -1 and a missing state becomes an empty string.
+            // A missing type becomes -1 and a missing category becomes an empty string.
             int type = ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 0, i), out var festivityType)
                 ? (int)festivityType : -1;
-            string stateName = ParameterReader.ElementOrScalar(parameters, 1, i) as string ?? string.Empty;
-            occasions.Add(new Festivity(type, stateName, objectId, beginning, close));
+            string category = ParameterReader.ElementOrScalar(parameters, 1, i) as string ?? string.Empty;
+            festivities.Add(new Festivity(type, category, uniqueName, beginning, end));
         }
-        output.Add(new FestivitiesUpdated(timestamp, occasions));
+        output.Add(new FestivitiesUpdated(timestamp, festivities));
         return true;
     }
 
-    // 1 the dead one, 2 the dead one's name, 3 the guild, 9 the kill fame, 10 the killer's name,
-    // 11 the killer's id.
+    // 1 the dead one, 2 the dead one's name, 3 the dead one's guild, 9 the killer's id, 10 the killer's
+    // name, 11 the killer's guild.
     private static bool DecodeDied(IReadOnlyDictionary<byte, object> parameters, DateTimeOffset timestamp,
         ICollection<GameMessage> output)
     {
@@ -465,37 +465,37 @@ public sealed class AlbionMessageDecoder
             || !ParameterReader.TryGetString(parameters, 2, out var deadName))
             return false;
         output.Add(new PlayerDied(timestamp, deadId, deadName,
-            ParameterReader.TryGetString(parameters, 3, out var killerGuild) ? killerGuild : null,
-            ParameterReader.TryGetInt64(parameters, 9, out var fame) ? fame : null,
+            ParameterReader.TryGetString(parameters, 3, out var victimGuild) ? victimGuild : null,
+            ParameterReader.TryGetInt64(parameters, 9, out var killerId) ? killerId : null,
             ParameterReader.TryGetString(parameters, 10, out var killerName) ? killerName : null,
-            ParameterReader.TryGetString(parameters, 11, out var killerId) ? killerId : null));
+            ParameterReader.TryGetString(parameters, 11, out var killerGuild) ? killerGuild : null));
         return true;
     }
 
     private static bool DecodeGrabbedLoot(IReadOnlyDictionary<byte, object> parameters, DateTimeOffset timestamp,
         ICollection<GameMessage> output)
     {
-        if (!ParameterReader.TryGetInt64(parameters, 0, out var character)
-            || !ParameterReader.TryGetInt64(parameters, 5, out var sourceId))
+        if (!ParameterReader.TryGetInt64(parameters, 0, out var looterId)
+            || !ParameterReader.TryGetInt64(parameters, 5, out var amount))
             return false;
         // When key 3 is true the loot is silver, and the value at key 5 is read as ×10000 fixed
         // point. For example, 250000 is 25 silver.
-        if (parameters.TryGetValue(3, out var silver) && silver is true)
+        if (parameters.TryGetValue(3, out var isSilver) && isSilver is true)
         {
-            output.Add(new LootGrabbed(timestamp, character,
-                ParameterReader.TryGetString(parameters, 2, out var sourceName) ? sourceName : null,
-                sourceId / 10000.0));
+            output.Add(new LootGrabbed(timestamp, looterId,
+                ParameterReader.TryGetString(parameters, 2, out var looterName) ? looterName : null,
+                amount / 10000.0));
             return true;
         }
-        // Item loot needs a pool and a count that both fit in an int, and the count must be
+        // Item loot needs an item index and a count that both fit in an int, and the count must be
         // positive.
-        if (!ParameterReader.TryGetInt64(parameters, 4, out var pool)
+        if (!ParameterReader.TryGetInt64(parameters, 4, out var itemIndex)
             || !ParameterReader.TryGetInt64(parameters, 5, out var count)
-            || pool < 0 || pool > int.MaxValue || count <= 0 || count > int.MaxValue)
+            || itemIndex < 0 || itemIndex > int.MaxValue || count <= 0 || count > int.MaxValue)
             return false;
-        output.Add(new ItemLooted(timestamp, character,
+        output.Add(new ItemLooted(timestamp, looterId,
             ParameterReader.TryGetString(parameters, 2, out var name) ? name : null,
-            (int)pool, (int)count));
+            (int)itemIndex, (int)count));
         return true;
     }
 
@@ -503,38 +503,38 @@ public sealed class AlbionMessageDecoder
         DateTimeOffset timestamp, ICollection<GameMessage> output)
     {
         bool isBuy = code == OperationCode.AuctionBuyOffer;
-        // The two operations carry the requester and the item under different keys: buy uses 2 and
+        // The two operations carry the order id and the amount under different keys: buy uses 2 and
         // 1, sell uses 1 and 4.
-        if (!ParameterReader.TryGetInt64(parameters, isBuy ? (byte)2 : (byte)1, out var requesterId)
-            || !ParameterReader.TryGetInt64(parameters, isBuy ? (byte)1 : (byte)4, out var itemId)
-            || itemId <= 0 || itemId > int.MaxValue)
+        if (!ParameterReader.TryGetInt64(parameters, isBuy ? (byte)2 : (byte)1, out var orderId)
+            || !ParameterReader.TryGetInt64(parameters, isBuy ? (byte)1 : (byte)4, out var amount)
+            || amount <= 0 || amount > int.MaxValue)
             return false;
-        output.Add(new AuctionTradeRequested(timestamp, isBuy, requesterId, (int)itemId));
+        output.Add(new AuctionTradeRequested(timestamp, isBuy, orderId, (int)amount));
         return true;
     }
 
-    // Parallel arrays: 3 the ids, 7 the categories, 11 the send dates.
+    // Parallel arrays: 3 the ids, 7 the locations, 11 the types.
     private static bool DecodeMailInfos(IReadOnlyDictionary<byte, object> parameters, DateTimeOffset timestamp,
         ICollection<GameMessage> output)
     {
-        // Absent or differently typed ids or dates are not a decode failure; the message simply
+        // Absent or differently typed ids or types are not a decode failure; the message simply
         // yields nothing.
         if (!parameters.TryGetValue(3, out var rawIds) || rawIds is not Array ids
-            || !parameters.TryGetValue(11, out var rawDates) || rawDates is not string[] dates)
+            || !parameters.TryGetValue(11, out var rawTypes) || rawTypes is not string[] types)
             return true; // Nothing parseable to relay
-        string[] categories = parameters.TryGetValue(7, out var rawCategories) && rawCategories is string[] c
+        string[] locations = parameters.TryGetValue(7, out var rawLocations) && rawLocations is string[] c
             ? c : [];
-        var letters = new List<MarketMail>();
-        // The loop stops at the shorter of the id and date arrays. Categories are optional per
+        var mails = new List<MarketMail>();
+        // The loop stops at the shorter of the id and type arrays. Locations are optional per
         // entry and become null past their end.
-        for (int i = 0; i < ids.Length && i < dates.Length; i++)
+        for (int i = 0; i < ids.Length && i < types.Length; i++)
         {
             if (!ParameterReader.TryConvertToInt64(ids.GetValue(i), out var id))
                 continue;
-            letters.Add(new MarketMail(id, i < categories.Length ? categories[i] : null, dates[i]));
+            mails.Add(new MarketMail(id, i < locations.Length ? locations[i] : null, types[i]));
         }
         // An empty result publishes no message.
-        if (letters.Count > 0) output.Add(new MarketMailsListed(timestamp, letters));
+        if (mails.Count > 0) output.Add(new MarketMailsListed(timestamp, mails));
         return true;
     }
 
@@ -542,9 +542,9 @@ public sealed class AlbionMessageDecoder
         ICollection<GameMessage> output)
     {
         if (!ParameterReader.TryGetInt64(parameters, 0, out var id)
-            || !ParameterReader.TryGetString(parameters, 1, out var resource))
+            || !ParameterReader.TryGetString(parameters, 1, out var body))
             return false;
-        output.Add(new MailRead(timestamp, id, resource));
+        output.Add(new MailRead(timestamp, id, body));
         return true;
     }
 
@@ -566,14 +566,14 @@ public sealed class AlbionMessageDecoder
         return true;
     }
 
-    internal static string? BankText(JsonElement element, string name)
+    internal static string? JsonString(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString() : null;
 
     /// <summary>
     /// A missing field, a non-number, or a number outside the int range all read as 0.
     /// </summary>
-    internal static int BankInt(JsonElement element, string name)
+    internal static int JsonInt32(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number
             && value.TryGetInt32(out var number) ? number : 0;
 
@@ -588,13 +588,13 @@ public sealed class AlbionMessageDecoder
             // null.
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("Id", out var id) || !id.TryGetInt64(out var orderId)
-                || BankText(root, "ItemTypeId") is not { Length: > 0 } itemId
+                || JsonString(root, "ItemTypeId") is not { Length: > 0 } itemId
                 || !root.TryGetProperty("UnitPriceSilver", out var price) || !price.TryGetInt64(out var unitPrice) || unitPrice <= 0)
                 return null;
-            return new MarketOrder(orderId, itemId, BankInt(root, "QualityLevel"), BankInt(root, "EnchantmentLevel"),
-                unitPrice, BankInt(root, "Amount"),
-                string.Equals(BankText(root, "AuctionType"), "request", StringComparison.OrdinalIgnoreCase),
-                BankText(root, "LocationId"), BankText(root, "Expires"));
+            return new MarketOrder(orderId, itemId, JsonInt32(root, "QualityLevel"), JsonInt32(root, "EnchantmentLevel"),
+                unitPrice, JsonInt32(root, "Amount"),
+                string.Equals(JsonString(root, "AuctionType"), "request", StringComparison.OrdinalIgnoreCase),
+                JsonString(root, "LocationId"), JsonString(root, "Expires"));
         }
         catch (JsonException)
         {
@@ -603,8 +603,8 @@ public sealed class AlbionMessageDecoder
         }
     }
 
-    // Parallel to 1 the killers: 2 their guilds, 7 the weapon ids, 13 the damage, 15 the values
-    // whose negative part counts as recoil damage, 19 the charge times.
+    // Parallel to 1 the killers: 2 their guilds, 7 the weapon ids, 13 the item power, 15 the values
+    // whose negative part counts as damage, 19 the values summed into hits.
     private static bool DecodeDeathRecap(IReadOnlyDictionary<byte, object> parameters, DateTimeOffset timestamp,
         ICollection<GameMessage> output)
     {
@@ -617,18 +617,18 @@ public sealed class AlbionMessageDecoder
         for (int i = 0; i < killers.Length; i++)
         {
             string? guild = ParameterReader.ElementOrScalar(parameters, 2, i) as string;
-            double damage = ParameterReader.TryConvertToDouble(ParameterReader.ElementOrScalar(parameters, 13, i), out var dmg)
-                ? dmg : 0;
+            double itemPower = ParameterReader.TryConvertToDouble(ParameterReader.ElementOrScalar(parameters, 13, i), out var power)
+                ? power : 0;
             // Only negative values count, with their sign flipped. For example, [-5, 3, -2] gives
             // 7.
-            double recoilDamage = BankDoubles(ParameterReader.ElementOrScalar(parameters, 15, i))
+            double damage = ReadDoubles(ParameterReader.ElementOrScalar(parameters, 15, i))
                 .Where(value => value < 0).Sum(value => -value);
             // The sum is truncated toward zero by the int cast. For example, 2.9 becomes 2.
-            int chargeTimes = (int)BankDoubles(ParameterReader.ElementOrScalar(parameters, 19, i)).Sum();
+            int hits = (int)ReadDoubles(ParameterReader.ElementOrScalar(parameters, 19, i)).Sum();
             // An empty guild becomes null, and a weapon id of 0 or below means no weapon.
             attackers.Add(new DeathRecapAttacker(killers[i], string.IsNullOrEmpty(guild) ? null : guild,
                 ParameterReader.TryConvertToInt64(ParameterReader.ElementOrScalar(parameters, 7, i), out var weaponId)
-                && weaponId > 0 ? (int)weaponId : null, damage, recoilDamage, chargeTimes));
+                && weaponId > 0 ? (int)weaponId : null, itemPower, damage, hits));
         }
         output.Add(new DeathRecapReceived(timestamp, attackers));
         return true;
@@ -693,7 +693,7 @@ public sealed class AlbionMessageDecoder
         return true;
     }
 
-    internal static System.Collections.Generic.IEnumerable<double> BankDoubles(object? values)
+    internal static System.Collections.Generic.IEnumerable<double> ReadDoubles(object? values)
     {
         // A non-array yields an empty sequence, and unreadable elements count as 0.
         if (values is not Array array)
@@ -701,7 +701,7 @@ public sealed class AlbionMessageDecoder
         return array.Cast<object>().Select(value => ParameterReader.TryConvertToDouble(value, out var number) ? number : 0.0);
     }
 
-    internal static System.DateTimeOffset? BankTime(object? raw)
+    internal static System.DateTimeOffset? ReadUtcTime(object? raw)
         => ParameterReader.TryConvertToInt64(raw, out var ticks) && ticks > 0 && ticks < DateTime.MaxValue.Ticks
             ? new DateTimeOffset(new DateTime(ticks, DateTimeKind.Utc)) : null;
 }

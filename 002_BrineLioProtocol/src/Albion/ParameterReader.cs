@@ -4,8 +4,8 @@ namespace BrineLio.Protocol.Albion;
 /// Internal helpers for reading the dynamically-typed parameter dictionaries Photon
 /// events arrive as. Event payloads are plain <c>object</c>-valued dictionaries, and
 /// a key may hold either a scalar or an array, which is why the readers here accept
-/// both. Shared by <see cref="AlbionEventInterpreter"/> and
-/// <see cref="AlbionOperationInterpreter"/> so neither duplicates the unboxing rules.
+/// both. Shared by the event and the operation decoding of
+/// <see cref="AlbionMessageDecoder"/> so neither duplicates the unboxing rules.
 /// </summary>
 internal static class ParameterReader
 {

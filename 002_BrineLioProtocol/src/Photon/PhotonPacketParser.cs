@@ -135,11 +135,11 @@ public sealed class PhotonPacketParser
     /// </summary>
     private static bool HasValidCrc(ReadOnlySpan<byte> packet)
     {
-        var expected = BinaryPrimitives.ReadUInt32BigEndian(packet[12..]);
+        var expected = BinaryPrimitives.ReadUInt32BigEndian(packet[PacketHeaderLength..]);
         var crc = 0xffffffffU;
         for (var i = 0; i < packet.Length; i++)
         {
-            var b = i is >= 12 and < 16 ? 0 : packet[i];
+            var b = i is >= PacketHeaderLength and < PacketHeaderLength + CrcLength ? 0 : packet[i];
             crc ^= (uint)b;
             for (var bit = 0; bit < 8; bit++)
                 crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xedb88320U : crc >> 1;
